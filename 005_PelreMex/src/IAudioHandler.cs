@@ -1,0 +1,6 @@
+namespace PelreMex;
+
+public interface IAudioHandler
+{
+    void AudioCallback(byte[][] rxData, byte[][] txData);
+}

@@ -1,0 +1,9 @@
+namespace CalsaNiaPrototypes
+{
+  public class EmailEventArgs
+  {
+    public string Subject { get; set; }
+    public string MessageBody { get; set; }
+    public string ToAddess { get; set; }
+  }
+}

@@ -1,0 +1,12 @@
+using NAudio.Wave;
+
+namespace CalsaNiaPrototypes
+{
+  public interface IAudioDevice
+  {
+    int Id { get; }
+    string Name { get; }
+
+    int GetProcessorLatency ();
+  }
+}
