@@ -10,11 +10,11 @@ namespace CalsaNiaPrototypes
     {
       switch (profile) {
       case CodecProfile.AACHEv1:
-        return AACModes.AOT_SBR;
+        return AACModes.AACHE;
       case CodecProfile.AACHEv2:
-        return AACModes.AOT_PS;
+        return AACModes.AACHE2;
       case CodecProfile.AACLC:
-        return AACModes.AOT_AAC_LC;
+        return AACModes.AACLC;
       default:
         throw new ArgumentOutOfRangeException ("Invalid Profile selected");
       }
