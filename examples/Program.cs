@@ -1,7 +1,12 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Reflection;
 using FDKAAC;
 using LameDLLWrap;
+using log4net;
+using log4net.Config;
+using LuaEngine;
 using NAudio.Wave;
 
 namespace Examples
@@ -21,8 +26,12 @@ namespace Examples
                 case "mp3" when args.Length == 3:
                     Mp3(args[1], args[2]);
                     return 0;
+                case "lua" when args.Length == 5:
+                    Lua(args[1], args[2], Enum.Parse<AvailableCallbacks>(args[3]), args[4]);
+                    return 0;
                 default:
-                    Console.Error.WriteLine("usage: aac <in.wav> <out.aac> | mp3 <in.wav> <out.mp3>");
+                    Console.Error.WriteLine("usage: aac <in.wav> <out.aac> | mp3 <in.wav> <out.mp3>\n" +
+                        "  | lua <script.lua> <function> <callback> tcpserver:PORT|tcpclient:HOST:PORT|watch:DIR|timer:MS|axia|zetta:HOST:PORT");
                     return 1;
             }
         }
@@ -79,6 +88,47 @@ namespace Examples
                 encoder.Dispose();
             }
             Console.WriteLine($"wrote {outMp3}");
+        }
+
+        /// <summary>
+        /// Runs a script on the data of one channel, printing what the engine reports, until Enter
+        /// </summary>
+        private static void Lua(string scriptFile, string function, AvailableCallbacks callback, string channelSpec)
+        {
+            BasicConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()));
+            Engine.Logger = LogManager.GetLogger(typeof(Program));
+
+            string[] spec = channelSpec.Split(':');
+            IDataChannelReceive channel = spec[0] switch
+            {
+                "tcpserver" => new TcpRxServerDataChannel { Name = channelSpec, Port = int.Parse(spec[1]) },
+                "tcpclient" => new TcpRxClientDataChannel { Name = channelSpec, IPAddress = Dns.GetHostAddresses(spec[1])[0], Port = int.Parse(spec[2]) },
+                "watch" => new FileWatcherDataChannel(spec[1], "*") { Name = channelSpec, isEnabled = true },
+                "timer" => new EventTimerDataChannel { Name = channelSpec, Interval = int.Parse(spec[1]) },
+                "axia" => new AxiaRxDataChannel(),
+                "zetta" => new ZettaClientDataChannel { Name = channelSpec, IPAddress = spec[1], Port = int.Parse(spec[2]) },
+                _ => throw new ArgumentException("unknown channel " + channelSpec)
+            };
+
+            var engine = new Engine();
+            engine.LuaDebugMessage += (s, message) => Console.WriteLine($"Log: {message}");
+            engine.EmailEvent += (s, e) => Console.WriteLine($"Email to {e.ToAddess}: {e.Subject} - {e.MessageBody}");
+            engine.DataReceivedLogEvent += (s, e) => Console.WriteLine($"Live log: {e.DataChannelName} from {e.Source}: {e.DataReceivedString}");
+
+            string script = File.ReadAllText(scriptFile);
+            engine.AddReceiver(channel);
+            engine.AddScript(new ScriptState { FunctionName = function, Script = script, Enabled = true, Callback = callback });
+            foreach (string hook in new[] { "onstart", "onstop" })
+            {
+                if (hook != function && script.Contains("function " + hook))
+                    engine.AddScript(new ScriptState { FunctionName = hook, Script = "", Enabled = true, DataReceiverId = 0 }); // bound to no channel
+            }
+            channel.Connect();
+            engine.RunStartUpScript();
+
+            Console.WriteLine($"running {function} on {channelSpec}; press Enter to stop");
+            Console.ReadLine();
+            engine.Dispose();
         }
 
         private static void WriteFrames(IAudioEncoder encoder, Stream output)

@@ -7,18 +7,6 @@ public class StatusFeedClient : System.ServiceModel.ClientBase<IStatusFeed>, ISt
     public StatusFeedClient() {
     }
 
-    public StatusFeedClient(string endpointConfigurationName) : 
-            base(endpointConfigurationName) {
-    }
-
-    public StatusFeedClient(string endpointConfigurationName, string remoteAddress) : 
-            base(endpointConfigurationName, remoteAddress) {
-    }
-
-    public StatusFeedClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-            base(endpointConfigurationName, remoteAddress) {
-    }
-
     public StatusFeedClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
             base(binding, remoteAddress) {
     }
@@ -110,18 +98,6 @@ public class StatusFeed2Client : System.ServiceModel.DuplexClientBase<IStatusFee
     
     public StatusFeed2Client(System.ServiceModel.InstanceContext callbackInstance) : 
             base(callbackInstance) {
-    }
-    
-    public StatusFeed2Client(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName) : 
-            base(callbackInstance, endpointConfigurationName) {
-    }
-    
-    public StatusFeed2Client(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, string remoteAddress) : 
-            base(callbackInstance, endpointConfigurationName, remoteAddress) {
-    }
-    
-    public StatusFeed2Client(System.ServiceModel.InstanceContext callbackInstance, string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
-            base(callbackInstance, endpointConfigurationName, remoteAddress) {
     }
     
     public StatusFeed2Client(System.ServiceModel.InstanceContext callbackInstance, System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 

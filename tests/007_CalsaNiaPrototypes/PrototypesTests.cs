@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading;
 using CalsaNiaPrototypes;
 using CCSTimer;
@@ -37,13 +37,15 @@ namespace Tests.CalsaNiaPrototypesTests
         [Fact]
         public void AsyncResultCompletesOnceCallsBackAndRethrows()
         {
-            var called = new List<IAsyncResult>();
+            var called = new BlockingCollection<IAsyncResult>();
             var result = new AsyncResult<string>(ar => called.Add(ar), "state");
             new Thread(() => { Thread.Sleep(50); result.SetAsCompleted("done", null); }).Start();
             Assert.Equal("done", result.EndInvoke());
             result.SetAsCompleted("again", new Exception());
             Assert.Equal("done", result.EndInvoke());
-            Assert.Same(result, Assert.Single(called));
+            Assert.True(called.TryTake(out IAsyncResult callback, 1000));
+            Assert.Same(result, callback);
+            Assert.Empty(called);
             Assert.Equal("state", result.AsyncState);
 
             var failed = new AsyncResult<string>(null, null);

@@ -683,7 +683,7 @@ namespace LuaEngine
             get { return _port; }
             set
             {
-                if (Helpers.PortIsValid(value))
+                if (!Helpers.PortIsValid(value))
                     throw new ArgumentException("Port specified outside of valide range");
                 _port = value;
                 if (IsConnected)
@@ -723,7 +723,7 @@ namespace LuaEngine
             get { return _bindaddress; }
             set
             {
-                if (Helpers.AddressIsValid(value))
+                if (!Helpers.AddressIsValid(value))
                     throw new ArgumentException("IPAddress is not valid");
                 _bindaddress = value;
                 if (IsConnected)
@@ -865,6 +865,50 @@ namespace LuaEngine
         public override string ToString()
         {
             return $"Tcp Rx Port:{this._port}";
+        }
+    }
+
+    /// <summary>
+    /// Raises DataReceived, with no data, every Interval ms while connected: the engine runs the scripts bound to it
+    /// </summary>
+    public class EventTimerDataChannel : IDataChannelReceive
+    {
+        private Timer timer;
+
+        public int Id { get; set; } = -1;
+        public string Name { get; set; }
+        public string Type
+        {
+            get { return "eventTimer"; }
+        }
+        public int Interval { get; set; } = 1000;
+        public bool IsConnected { get; private set; }
+
+        public event EventHandler<DataReceivedEventArgs> DataReceived;
+
+        public void Connect()
+        {
+            Disconnect();
+            timer = new Timer(Interval);
+            timer.Elapsed += (object s, ElapsedEventArgs e) =>
+            {
+                DataReceived?.Invoke(this, new DataReceivedEventArgs() { Data = new byte[0], Length = 0, IP = "127.0.0.1", Port = 0 });
+            };
+            timer.AutoReset = true;
+            timer.Enabled = true;
+            IsConnected = true;
+        }
+
+        public void Disconnect()
+        {
+            timer?.Dispose();
+            timer = null;
+            IsConnected = false;
+        }
+
+        public override string ToString()
+        {
+            return $"Event Timer Interval:{Interval}ms";
         }
     }
 }

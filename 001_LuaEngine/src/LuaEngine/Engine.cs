@@ -298,7 +298,7 @@ namespace LuaEngine
 			{
 				DataReceivedLogEvent?.Invoke(sender, new LiveLogEventArgs()
 				{
-					DataReceivedString = Encoding.UTF8.GetString(e.Data),
+					DataReceivedString = Encoding.UTF8.GetString(e.Data, 0, e.Length),
 					DataChannelId = ((IDataChannelReceive)sender).Id,
 					DataChannelName = ((IDataChannelReceive)sender).Name,
 					Source = e.Source
@@ -906,14 +906,38 @@ namespace LuaEngine
 
 		public void SetRdsPs(int encoderId, string text, bool now)
 		{
+			if (encoders.TryGetValue(encoderId, out IAudioDevice device))
+			{
+				device.SetRdsPs(text, now);
+			}
+			else
+			{
+				Logger?.Warn($"[LuaEngine] - SetRdsPs called couldn't find Encoder with ID {encoderId}");
+			}
 		}
 
 		public void SetRdsRt(int encoderId, bool on, string text, bool now)
 		{
+			if (encoders.TryGetValue(encoderId, out IAudioDevice device))
+			{
+				device.SetRdsRt(on, text, now);
+			}
+			else
+			{
+				Logger?.Warn($"[LuaEngine] - SetRdsRt called couldn't find Encoder with ID {encoderId}");
+			}
 		}
 
 		public void SetRdsTa(int encoderId, bool tp, bool ta)
 		{
+			if (encoders.TryGetValue(encoderId, out IAudioDevice device))
+			{
+				device.SetRdsTa(tp, ta);
+			}
+			else
+			{
+				Logger?.Warn($"[LuaEngine] - SetRdsTa called couldn't find Encoder with ID {encoderId}");
+			}
 		}
 
 	}

@@ -566,7 +566,7 @@ namespace LuaEngine
         {
             switch (mode)
             {
-                    case (int)StationMode.Automatic:
+                    case (int)StationMode.Auto:
                     return "Auto";
                     case (int)StationMode.Invalid:
                     return "Invalid";

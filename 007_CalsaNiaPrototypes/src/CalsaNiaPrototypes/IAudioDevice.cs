@@ -8,5 +8,9 @@ namespace CalsaNiaPrototypes
     string Name { get; }
 
     int GetProcessorLatency ();
+
+    void SetRdsPs (string text, bool now);
+    void SetRdsRt (bool on, string text, bool now);
+    void SetRdsTa (bool tp, bool ta);
   }
 }
