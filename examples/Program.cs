@@ -2,12 +2,15 @@ using System;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Threading;
+using CalsaNiaPrototypes;
 using FDKAAC;
 using LameDLLWrap;
 using log4net;
 using log4net.Config;
 using LuaEngine;
 using NAudio.Wave;
+using RTMP;
 
 namespace Examples
 {
@@ -29,8 +32,12 @@ namespace Examples
                 case "lua" when args.Length == 5:
                     Lua(args[1], args[2], Enum.Parse<AvailableCallbacks>(args[3]), args[4]);
                     return 0;
+                case "rtmp" when args.Length == 6 || args.Length == 7:
+                    Rtmp(args[1], args[2], int.Parse(args[3]), args[4], args[5], args.Length == 7 ? args[6] : "aac");
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: aac <in.wav> <out.aac> | mp3 <in.wav> <out.mp3>\n" +
+                        "  | rtmp <in.wav> <host> <port> <app> <stream> [aac|mp3]\n" +
                         "  | lua <script.lua> <function> <callback> tcpserver:PORT|tcpclient:HOST:PORT|watch:DIR|timer:MS|axia|zetta:HOST:PORT");
                     return 1;
             }
@@ -129,6 +136,36 @@ namespace Examples
             Console.WriteLine($"running {function} on {channelSpec}; press Enter to stop");
             Console.ReadLine();
             engine.Dispose();
+        }
+
+        /// <summary>
+        /// Publishes a WAV file in real time to an RTMP server, with a title metadata
+        /// </summary>
+        private static void Rtmp(string inWav, string host, int port, string app, string stream, string codec)
+        {
+            BasicConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()));
+            RTMPPackager.Logger = LogManager.GetLogger(typeof(Program));
+
+            using (var reader = new WaveFileReader(inWav))
+            {
+                var packager = new RTMPPackager("example") { InternallyTriggered = true };
+                packager.Profile = codec == "mp3" ? CodecProfile.MP3 : CodecProfile.AACLC;
+                packager.Bitrate = 128000;
+                packager.Init(reader);
+                var socket = new RTMPSocket { Id = 1, Name = "example", Host = host, Port = port, PublishPath = app, StreamName = stream };
+                packager.AddOutput(socket);
+                packager.Play();
+
+                for (int i = 0; i < 100 && socket.State != RTMPSocket.ClientState.STATE_PUBLISHING; i++)
+                    Thread.Sleep(100);
+                packager.SetMetadata("title", Path.GetFileNameWithoutExtension(inWav));
+                Console.WriteLine($"publishing {inWav} to rtmp://{host}:{port}/{app}/{stream}: {socket.State}");
+
+                Thread.Sleep(reader.TotalTime - reader.CurrentTime);
+                packager.Stop();
+                for (int i = 0; i < 60 && socket.State != RTMPSocket.ClientState.STATE_STOPPED; i++)
+                    Thread.Sleep(100);
+            }
         }
 
         private static void WriteFrames(IAudioEncoder encoder, Stream output)

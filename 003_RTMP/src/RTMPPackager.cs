@@ -161,10 +161,10 @@ namespace RTMP
 
             if (wasPlaying) Stop(); //no dynamics in encoding supported yet..
 
-            if (Profile == CodecProfile.mp3stereo)
+            if (Profile == CodecProfile.MP3)
                 Encoder = new Mp3Encoder(Bitrate, true);
             else
-                Encoder = new AacEncoder(CodecProfileLookup.ProfileToFDKMode(profile), bitrate, true) { TransportMux = FDKAAC.TransportMux.Raw };
+                Encoder = new AacEncoder(CodecProfileLookup.ProfileToFDKMode(profile), bitrate, true) { TransportMux = FDKAAC.TransportMux.RAW };
 
             if (sourceStream != null)
                 Encoder.Init(sourceStream);
@@ -334,7 +334,7 @@ namespace RTMP
                 byte[] encodedFrame;
                 try
                 {
-                    encodedFrame = Encoder.EncodeFrame(out encodedSize, out consumed, false);
+                    encodedFrame = Encoder.EncodeFrame(ref encodedSize, ref consumed, false);
                     ByteCount -= consumed;
                     if (encodedSize == 0 && consumed == 0) break; //nothing encoded, prevent loop deadlock
                 }

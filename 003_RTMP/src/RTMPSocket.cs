@@ -91,13 +91,14 @@ namespace RTMP
 		private int AudioChunksTillConfig = 0;
 
 		public event EventHandler<EventArgs> StateChanged;
+		private readonly object stateLock = new object();
 		private ClientState state;
 		public ClientState State
 		{
 			get { return state; }
 			private set
 			{
-				lock (StateChanged)
+				lock (stateLock)
 				{
 					state = value;
 					StateChanged?.Invoke(this, EventArgs.Empty);
@@ -396,6 +397,8 @@ namespace RTMP
 				}
 
 				int reccount = tcpClient.Client.EndReceive(ar);
+				if (reccount == 0)
+					throw new RTMPException("Connection closed by the server");
 				byte[] buf = (byte[])ar.AsyncState;
 
 				receivedSinceAck += (uint)reccount;
