@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using CalsaNiaPrototypes;
 using FDKAAC;
+using HLS;
 using LameDLLWrap;
 using log4net;
 using log4net.Config;
@@ -35,8 +36,12 @@ namespace Examples
                 case "rtmp" when args.Length == 6 || args.Length == 7:
                     Rtmp(args[1], args[2], int.Parse(args[3]), args[4], args[5], args.Length == 7 ? args[6] : "aac");
                     return 0;
+                case "hls" when args.Length == 3 || args.Length == 4:
+                    Hls(args[1], args[2], args.Length == 4 ? args[3] : null);
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: aac <in.wav> <out.aac> | mp3 <in.wav> <out.mp3>\n" +
+                        "  | hls <in.wav> <outDir> [cueSeconds]\n" +
                         "  | rtmp <in.wav> <host> <port> <app> <stream> [aac|mp3]\n" +
                         "  | lua <script.lua> <function> <callback> tcpserver:PORT|tcpclient:HOST:PORT|watch:DIR|timer:MS|axia|zetta:HOST:PORT");
                     return 1;
@@ -166,6 +171,36 @@ namespace Examples
                 for (int i = 0; i < 60 && socket.State != RTMPSocket.ClientState.STATE_STOPPED; i++)
                     Thread.Sleep(100);
             }
+        }
+
+        /// <summary>
+        /// Packages a WAV file into HLS (AAC-LC 64k and MP3 128k) in a directory, marking an ad break of cueSeconds after the first segment
+        /// </summary>
+        private static void Hls(string inWav, string outDir, string cueSeconds)
+        {
+            BasicConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()));
+            HLSPackager.Logger = LogManager.GetLogger(typeof(Program));
+
+            using (var reader = new WaveFileReader(inWav))
+            {
+                var packager = new HLSPackager("example");
+                packager.MediaSegmentCount = (int)(reader.TotalTime.TotalSeconds / packager.MediaSegmentDuration.TotalSeconds) + 1;
+                packager.Init(reader);
+                packager.AddEncoding(CodecProfile.AACLC, 64000);
+                packager.AddEncoding(CodecProfile.MP3, 128000);
+                var output = new HLSFileOutput(outDir) { Name = "files" };
+                output.Init();
+                packager.AddOutput(output);
+
+                int segmentBytes = (int)(packager.MediaSegmentDuration.TotalSeconds * reader.WaveFormat.AverageBytesPerSecond);
+                packager.EncodeBytes(segmentBytes);
+                if (cueSeconds != null)
+                    packager.SetMetadata("CUE", cueSeconds);
+                while (reader.Position < reader.Length)
+                    packager.EncodeBytes(segmentBytes);
+            }
+            Thread.Sleep(500); // the file output writes asynchronously
+            Console.WriteLine($"wrote {outDir}/example.m3u8");
         }
 
         private static void WriteFrames(IAudioEncoder encoder, Stream output)

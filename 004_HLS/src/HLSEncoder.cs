@@ -86,7 +86,7 @@ namespace HLS {
         public void ConfigureEncoder() {
             if (profile == (CodecProfile)(-1) || bitrate <= 0) return;
             Enabled = false;
-            if (Profile == CodecProfile.mp3lame) {
+            if (Profile == CodecProfile.MP3) {
                 Encoder = new Mp3Encoder(Bitrate, false);
             } else {
                 Encoder = new AacEncoder(CodecProfileLookup.ProfileToFDKMode(profile), bitrate, false) {
@@ -119,7 +119,7 @@ namespace HLS {
                 }
 
                 String profileCode;
-                if (Profile < CodecProfile.mp3lame) {
+                if (Profile < CodecProfile.MP3) {
                     profileCode = ((int)Common.AACAOTMap[((AacEncoder)Encoder).Mode]).ToString();
                 } else {
                     profileCode = "34";
@@ -226,7 +226,7 @@ namespace HLS {
         }
 
         public string GetSegmentName(HLSSegment segment) {
-            string extension = Profile == CodecProfile.mp3lame ? ".mp3" : Profile > (CodecProfile)(-1) ? ".aac" : "";
+            string extension = Profile == CodecProfile.MP3 ? ".mp3" : Profile > (CodecProfile)(-1) ? ".aac" : "";
             return Name + segment.SegmentIndex.ToString("000000000") + extension;
         }
 

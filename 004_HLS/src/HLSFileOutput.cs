@@ -97,7 +97,7 @@ namespace HLS {
 
         public void RemovePlaylist(string name) {
             try {
-                File.Delete(name);
+                File.Delete(OutputDirectory + "/" + name);
             } catch (Exception e) {
                 HLSPackager.Logger?.Error($"File Out: {Name} - Failed to delete playlist {name}", e);
             }

@@ -1,4 +1,3 @@
-using NAudio.Lame;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using System;
@@ -241,7 +240,7 @@ namespace HLS
         
         public int AddEncoding(CodecProfile profile, int Bitrate)
         {
-            if(profile == CodecProfile.None)
+            if(profile == CodecProfile.undefined)
             {
                 return -1;                
             }
@@ -533,7 +532,7 @@ namespace HLS
                         }
                         else
                         {
-                            MarkSegmentsForPeriod((int)seconds);
+                            MarkSegmentsForPeriod(TimeSpan.FromSeconds(seconds));
                         }
                     }
                     AddToHistory(key, value);

@@ -76,7 +76,7 @@ namespace HLS
             {
                 try
                 {
-                    DeleteObjectResponse response = s3Client.DeleteObject(request);
+                    DeleteObjectResponse response = s3Client.DeleteObjectAsync(request).GetAwaiter().GetResult();
                     if (response.HttpStatusCode == HttpStatusCode.NoContent)
                     {
                         HLSPackager.Logger?.Info($"[HLSS3Output] - [{this.Name}] - File deleted from S3 with key: {name}");
@@ -221,7 +221,7 @@ namespace HLS
             {
                 try
                 {
-                    PutObjectResponse response = s3Client.PutObject(request);
+                    PutObjectResponse response = await s3Client.PutObjectAsync(request);
                     if (response.HttpStatusCode == HttpStatusCode.OK)
                     {
                         HLSPackager.Logger?.Info($"[HLSS3Output] - [{this.Name}] - Playlist written to S3 with key: {name}");
