@@ -122,6 +122,7 @@ namespace PelreMex
                 var newSend = rtpSends[source.Id];
                 newSend.StopSending();
                 newSend = new RTPSend(sourceEndpoint, new[] { new IPEndPoint(source.DestinationAddress, source.DestinationPort) }) { BufferLengthMs = BufferLengthMs, PacketDurationMs = PacketTimeMs };
+                newSend.WaveFormat = new WaveFormat(source.SampleRate, source.BitsPerSample, source.Channels);
                 rtpSends[source.Id] = newSend;
                 newSend.StartSending(false);
             }
@@ -163,6 +164,7 @@ namespace PelreMex
                 var newReceive = rtpReceives[destination.Id];
                 newReceive.StopReceiving();
                 newReceive = new RTPReceive(new[] { new IPEndPoint(destination.DestinationAddress, destination.DestinationPort) }) { BufferLengthMs = BufferLengthMs, PacketDurationMs = PacketTimeMs };
+                newReceive.WaveFormat = new WaveFormat(destination.SampleRate, destination.BitsPerSample, destination.Channels);
                 rtpReceives[destination.Id] = newReceive;
                 newReceive.StartReceiving(false);
             }

@@ -48,8 +48,8 @@ namespace Tests.FDKAACTests
             var encoder = new AacEncoder(AACModes.AACLC, 128000, false) { TransportMux = TransportMux.RAW };
             encoder.Init(Audio.Sine(44100, 2, 0.1));
             int config = encoder.AudioSpecificConfig[0] << 8 | encoder.AudioSpecificConfig[1];
-            Assert.Equal((int)Common.AACAOTMap[AACModes.AACLC], config >> 11);
-            Assert.Equal(Common.AACSampleRateMap[44100], (config >> 7) & 15);
+            Assert.Equal((int)FDKAAC.Common.AACAOTMap[AACModes.AACLC], config >> 11);
+            Assert.Equal(FDKAAC.Common.AACSampleRateMap[44100], (config >> 7) & 15);
             Assert.Equal(2, (config >> 3) & 15);
             encoder.Dispose();
         }

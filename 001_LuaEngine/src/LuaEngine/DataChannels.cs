@@ -619,7 +619,15 @@ namespace LuaEngine
                 Engine.Logger?.Error(this.ToString() + ex);
             }
 
-            tcpClient.Client.BeginReceive(buff, 0, tcpClient.ReceiveBufferSize, SocketFlags.None, ReceiveData, buff);
+            try
+            {
+                tcpClient.Client.BeginReceive(buff, 0, tcpClient.ReceiveBufferSize, SocketFlags.None, ReceiveData, buff);
+            }
+            catch (Exception ex)
+            {
+                // disconnected while the data was handled
+                ConnectionException?.Invoke(this, ex);
+            }
 
         }
 
