@@ -118,11 +118,6 @@ namespace LameDLLWrap
             _frameInputBuffer = BufferHelpers.Ensure(_frameInputBuffer, FrameSize);
         }
 
-        public void Pause()
-        {
-            Stop();
-        }
-
         public void Play()
         {
             if (internallyTriggered)
