@@ -70,8 +70,12 @@ namespace Tests.LuaEngineTests
 
                 File.WriteAllText(Path.Combine(directory, "nowplaying.txt"), "abc");
                 Assert.Equal("file:nowplaying.txt:3", lua.Next("file:nowplaying.txt:3"));
+                Thread.Sleep(500);
+                int runs = lua.Logs.Count;
+                Thread.Sleep(500);
+                Assert.Equal(runs, lua.Logs.Count); // reading the file is no change
+                Assert.True(runs <= 2, runs + " runs for one write");
                 channel.Disconnect();
-                Thread.Sleep(300); // let a second change event finish before the engine goes
             }
             Directory.Delete(directory, true);
         }

@@ -102,7 +102,7 @@ namespace LuaEngine
             this.fileSystemWatcher.Created += this.FileSystemWatcher_Created;
             this.fileSystemWatcher.Renamed += this.FileSystemWatcher_Renamed;
             this.fileSystemWatcher.Deleted += this.FileSystemWatcher_Deleted;
-            this.fileSystemWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+            this.fileSystemWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite;
             this.fileSystemWatcher.Filter = filter;
             this.fileSystemWatcher.Changed += this.OnChanged;
 
