@@ -56,6 +56,7 @@ namespace RTMP
         //audio properties
         private double _frameTime;
         private double _frameRemainder;
+        private int _byteRemainder; //bytes a call consumed beyond its ByteCount, counted against the next call
 
         IAudioEncoder Encoder; //the encoder in the current packager configuration
         IWaveProvider sourceStream; //source stream is kept so a newly configured encoder can be initialised with it
@@ -329,6 +330,7 @@ namespace RTMP
         {
             int encodedSize = 0;
             int consumed = 0;
+            ByteCount -= _byteRemainder;
             while (ByteCount > 0)
             {
                 byte[] encodedFrame;
@@ -366,6 +368,7 @@ namespace RTMP
                     }
                 }
             }
+            _byteRemainder = Math.Max(-ByteCount, 0);
         }
         #endregion
 

@@ -63,6 +63,33 @@ namespace Tests.RTMPTests
             }
         }
 
+        [Theory]
+        [InlineData(CodecProfile.AACLC, 4096)]
+        [InlineData(CodecProfile.MP3, 4608)]
+        public void EachCallReadsItsShareOfTheSource(CodecProfile profile, int frameBytes)
+        {
+            var source = new CountingProvider(Live());
+            var packager = new RTMPPackager("test") { Profile = profile, Bitrate = 128000 };
+            packager.Init(source);
+            for (int i = 0; i < 40; i++)
+                packager.EncodeBytes(8820); // 50 ms of 44.1 kHz stereo
+            Assert.InRange(source.BytesRead, 40 * 8820 - frameBytes, 40 * 8820 + frameBytes);
+        }
+
+        private class CountingProvider : IWaveProvider
+        {
+            private readonly IWaveProvider source;
+            public long BytesRead;
+            public CountingProvider(IWaveProvider source) { this.source = source; }
+            public WaveFormat WaveFormat => source.WaveFormat;
+            public int Read(byte[] buffer, int offset, int count)
+            {
+                int read = source.Read(buffer, offset, count);
+                BytesRead += read;
+                return read;
+            }
+        }
+
         [Fact]
         public void MetadataUpdatesAreSentAndKept()
         {
