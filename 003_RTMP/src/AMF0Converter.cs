@@ -89,7 +89,7 @@ namespace RTMP
                     break;
                 case Dictionary<string, object> dictionary:
                     bytes.Add((byte)Marker.EcmaArray);
-                    bytes.AddRange(BitConverter.GetBytes((uint)dictionary.Count).Reverse());
+                    bytes.AddRange(RTMPChunk.BigEndian((uint)dictionary.Count, 4));
                     foreach (var kv in dictionary)
                     {
                         bytes.AddRange(SerializeProperty(kv.Key, kv.Value));
@@ -144,7 +144,8 @@ namespace RTMP
                 case Marker.Undefined:
                     return null;
                 case Marker.StrictArray:
-                    var items = new object[ReadUInt32(data, ref offset)];
+                    var items = new object[RTMPChunk.ReadBigEndian(data, offset, 4)];
+                    offset += 4;
                     for (int i = 0; i < items.Length; i++)
                     {
                         items[i] = DeserializeProperty(data, ref offset);
@@ -171,13 +172,6 @@ namespace RTMP
             string text = Encoding.UTF8.GetString(data, offset + 2, length);
             offset += 2 + length;
             return text;
-        }
-
-        private static uint ReadUInt32(byte[] data, ref int offset)
-        {
-            uint value = (uint)(data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3]);
-            offset += 4;
-            return value;
         }
     }
 }

@@ -140,7 +140,7 @@ namespace RTMP
             return new[] { (byte)((int)format << 6 | 1), (byte)((ChunkStream - 64) & 0xFF), (byte)((ChunkStream - 64) >> 8) };
         }
 
-        private static byte[] BigEndian(uint value, int length)
+        internal static byte[] BigEndian(uint value, int length)
         {
             var bytes = new byte[length];
             for (int i = 0; i < length; i++)
@@ -148,7 +148,7 @@ namespace RTMP
             return bytes;
         }
 
-        private static uint ReadBigEndian(byte[] data, int offset, int length)
+        internal static uint ReadBigEndian(byte[] data, int offset, int length)
         {
             uint value = 0;
             for (int i = 0; i < length; i++)

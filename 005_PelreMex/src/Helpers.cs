@@ -1,3 +1,5 @@
+using System.Net.Sockets;
+
 namespace PelreMex
 {
     public static class Helpers
@@ -15,6 +17,30 @@ namespace PelreMex
             Array.Copy(array, result, array.Length);
             result[array.Length] = item;
             return result;
+        }
+
+        /// <summary>
+        /// Hands each datagram the socket receives to handle, on a background thread, until the socket is closed
+        /// </summary>
+        public static void ReceiveOnThread(this Socket socket, int bufferSize, string name, Action<byte[], int> handle)
+        {
+            new Thread(() =>
+            {
+                var data = new byte[bufferSize];
+                while (true)
+                {
+                    int length;
+                    try
+                    {
+                        length = socket.Receive(data);
+                    }
+                    catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                    {
+                        return; // stopped
+                    }
+                    handle(data, length);
+                }
+            }) { IsBackground = true, Name = name }.Start();
         }
 
         /// <summary>A copy of the array without its last item</summary>

@@ -93,26 +93,8 @@ namespace PelreMex
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             socket.Bind(new IPEndPoint(IPAddress.Any, port));
             socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(PTPGroup, _config.SystemAddress));
-            new Thread(() => Receive(socket)) { IsBackground = true, Name = "PTP " + port }.Start();
+            socket.ReceiveOnThread(1500, "PTP " + port, (data, length) => Handle(data, length, _timer.GetClockTime()));
             return socket;
-        }
-
-        private void Receive(Socket socket)
-        {
-            var data = new byte[1500];
-            while (true)
-            {
-                int length;
-                try
-                {
-                    length = socket.Receive(data);
-                }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
-                {
-                    return; // stopped
-                }
-                Handle(data, length, _timer.GetClockTime());
-            }
         }
 
         /// <summary>

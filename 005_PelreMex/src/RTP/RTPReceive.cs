@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using NAudio.Wave;
+using PelreMex;
 
 namespace RTP
 {
@@ -67,7 +68,7 @@ namespace RTP
                     socket.Bind(endpoint);
                 }
                 sockets.Add(socket);
-                new Thread(() => Receive(socket)) { IsBackground = true, Name = "RTPReceive" }.Start();
+                socket.ReceiveOnThread(65536, "RTPReceive", Add);
             }
         }
 
@@ -76,24 +77,6 @@ namespace RTP
             foreach (var socket in sockets)
                 socket.Dispose();
             sockets.Clear();
-        }
-
-        private void Receive(Socket socket)
-        {
-            var packet = new byte[65536];
-            while (true)
-            {
-                int length;
-                try
-                {
-                    length = socket.Receive(packet);
-                }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
-                {
-                    return; // stopped
-                }
-                Add(packet, length);
-            }
         }
 
         /// <summary>
@@ -115,11 +98,7 @@ namespace RTP
             if (samples <= 0)
                 return;
             var pcm = new byte[samples * WaveFormat.BlockAlign];
-            for (int sample = 0; sample < samples * WaveFormat.Channels; sample++)
-            {
-                for (int b = 0; b < bytesPerSample; b++)
-                    pcm[sample * bytesPerSample + b] = packet[header + sample * bytesPerSample + bytesPerSample - 1 - b];
-            }
+            RTPSend.SwapSampleBytes(packet, header, pcm, 0, samples * WaveFormat.Channels, bytesPerSample);
 
             lock (buffer)
             {

@@ -75,11 +75,7 @@ namespace RTP
             WriteBigEndian(packet, 8, ssrc, 4);
             timestamp += (uint)samples;
 
-            for (int sample = 0; sample < samples * WaveFormat.Channels; sample++)
-            {
-                for (int b = 0; b < bytesPerSample; b++)
-                    packet[12 + sample * bytesPerSample + b] = pcm[sample * bytesPerSample + bytesPerSample - 1 - b];
-            }
+            SwapSampleBytes(pcm, 0, packet, 12, samples * WaveFormat.Channels, bytesPerSample);
 
             foreach (var destination in destinations)
             {
@@ -97,6 +93,18 @@ namespace RTP
         internal static bool IsMulticast(IPAddress address)
         {
             return address.AddressFamily == AddressFamily.InterNetwork && (address.GetAddressBytes()[0] & 0xF0) == 224;
+        }
+
+        /// <summary>
+        /// Copies samples of bytesPerSample bytes, reversing the byte order of each: little-endian PCM to network order and back
+        /// </summary>
+        internal static void SwapSampleBytes(byte[] from, int fromOffset, byte[] to, int toOffset, int samples, int bytesPerSample)
+        {
+            for (int sample = 0; sample < samples; sample++)
+            {
+                for (int b = 0; b < bytesPerSample; b++)
+                    to[toOffset + sample * bytesPerSample + b] = from[fromOffset + sample * bytesPerSample + bytesPerSample - 1 - b];
+            }
         }
 
         private static void WriteBigEndian(byte[] data, int offset, uint value, int length)
