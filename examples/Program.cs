@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
@@ -43,7 +45,7 @@ namespace Examples
                     Console.Error.WriteLine("usage: aac <in.wav> <out.aac> | mp3 <in.wav> <out.mp3>\n" +
                         "  | hls <in.wav> <outDir> [cueSeconds]\n" +
                         "  | rtmp <in.wav> <host> <port> <app> <stream> [aac|mp3]\n" +
-                        "  | lua <script.lua> <function> <callback> tcpserver:PORT|tcpclient:HOST:PORT|watch:DIR|timer:MS|axia|zetta:HOST:PORT");
+                        "  | lua <script.lua> <function> <callback> tcpserver:PORT|tcpclient:HOST:PORT|watch:DIR|timer:MS|axia|zetta:HOST:PORT[:ID,...]");
                     return 1;
             }
         }
@@ -118,7 +120,8 @@ namespace Examples
                 "watch" => new FileWatcherDataChannel(spec[1], "*") { Name = channelSpec, isEnabled = true },
                 "timer" => new EventTimerDataChannel { Name = channelSpec, Interval = int.Parse(spec[1]) },
                 "axia" => new AxiaRxDataChannel(),
-                "zetta" => new ZettaClientDataChannel { Name = channelSpec, IPAddress = spec[1], Port = int.Parse(spec[2]) },
+                "zetta" => new ZettaClientDataChannel { Name = channelSpec, IPAddress = spec[1], Port = int.Parse(spec[2]),
+                    myzettasites = spec.Length > 3 ? spec[3].Split(',').Select(id => new zettaSite("", int.Parse(id))).ToList() : new List<zettaSite>() },
                 _ => throw new ArgumentException("unknown channel " + channelSpec)
             };
 

@@ -324,7 +324,7 @@ namespace LuaEngine
                 Length = keepAliveMsg.Length,
                 IP = StatusClient?.Endpoint?.Address.ToString(),
                 Port = Port,
-                Object = objet
+                Object = e.Metadata
             });
             lastUpdate = objet;
         }
