@@ -86,6 +86,7 @@ namespace HLS {
         public void ConfigureEncoder() {
             if (profile == (CodecProfile)(-1) || bitrate <= 0) return;
             Enabled = false;
+            Encoder?.Dispose();
             if (Profile == CodecProfile.MP3) {
                 Encoder = new Mp3Encoder(Bitrate, false);
             } else {
@@ -241,7 +242,7 @@ namespace HLS {
                 } else {
                     mark += "-CONT";
                     if (duration > -1 && elapsed > -1) {
-                        mark += $": ElapsedTime={elapsed.ToString("F2")},Duration={duration.ToString("F2")},SCTE35={scte35Message.SpliceInfoSection.EncodeToBase64()}";
+                        mark += $": ElapsedTime={elapsed.ToString("F2")},Duration={duration.ToString("F2")}" + (scte35Message == null ? "" : $",SCTE35={scte35Message.SpliceInfoSection.EncodeToBase64()}");
                     }
                 }
                 segment.AdditionalManifestStrings.Add(mark);

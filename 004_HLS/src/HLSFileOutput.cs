@@ -53,18 +53,21 @@ namespace HLS {
         public void SegmentChangedEventHandler(object source, SegmentChangedEventArgs args) {
             switch (args.ChangeType) {
                 case ChangeType.Added:
+                    FileStream fs = null;
                     try {
-                        var fs = new FileStream(OutputDirectory + "/" + ((HLSEncoder)source).GetSegmentName(args.Segment), FileMode.Create);
+                        fs = new FileStream(OutputDirectory + "/" + ((HLSEncoder)source).GetSegmentName(args.Segment), FileMode.Create);
                         var audioData = args.Segment.GetBytes();
                         fs.BeginWrite(audioData, 0, audioData.Length, (ar) => {
                             try {
                                 fs.EndWrite(ar);
-                                fs.Dispose();
                             } catch (Exception e) {
                                 HLSPackager.Logger?.Error($"File Out: {Name} - Failed to write segment {((HLSEncoder)source).GetSegmentName(args.Segment)}", e);
+                            } finally {
+                                fs.Dispose();
                             }
                         }, null);
                     } catch (Exception e) {
+                        fs?.Dispose();
                         HLSPackager.Logger?.Error($"File Out: {Name} - Failed to write segment {((HLSEncoder)source).GetSegmentName(args.Segment)}", e);
                     }
                     break;
@@ -79,18 +82,21 @@ namespace HLS {
         }
 
         public void WritePlaylist(string name, string body) {
+            FileStream fs = null;
             try {
-                var fs = new FileStream(OutputDirectory + "/" + name, FileMode.Create);
+                fs = new FileStream(OutputDirectory + "/" + name, FileMode.Create);
                 var playlist = System.Text.Encoding.ASCII.GetBytes(body);
                 fs.BeginWrite(playlist, 0, playlist.Length, (ar) => {
                     try {
                         fs.EndWrite(ar);
-                        fs.Dispose();
                     } catch (Exception e) {
                         HLSPackager.Logger?.Error($"File Out: {Name} - Failed to write playlist {name}", e);
+                    } finally {
+                        fs.Dispose();
                     }
                 }, null);
             } catch (Exception e) {
+                fs?.Dispose();
                 HLSPackager.Logger?.Error($"File Out: {Name} - Failed to write playlist {name}", e);
             }
         }

@@ -162,6 +162,7 @@ namespace HLS
                     AvailNum = (byte)spliceEventID,
                     AvailsExpected =0
                 };
+            spliceEventID++;
 
             scte35Message.SpliceInfoSection.SpliceCommandLength = (ushort)scte35Message.SpliceInfoSection.SpliceCommand.ToByteArray().Length;
             byte[] infoSection = scte35Message.SpliceInfoSection.Encode();
@@ -198,7 +199,7 @@ namespace HLS
                 double positionSecs = 0d;
                 if (markingBytes > 0)
                 {
-                    positionSecs = (markingBytes - markingBytesRemaining) / sourceStream.WaveFormat.AverageBytesPerSecond;
+                    positionSecs = (double)(markingBytes - markingBytesRemaining) / sourceStream.WaveFormat.AverageBytesPerSecond;
                 }
 
                 var TmpEnc = encoders.Values.ToList();
@@ -208,7 +209,7 @@ namespace HLS
                     {
                         if (markingBytes > 0)
                             encoder.Package(markSegments,
-                                markingBytes / sourceStream.WaveFormat.AverageBytesPerSecond,
+                                (double)markingBytes / sourceStream.WaveFormat.AverageBytesPerSecond,
                                 positionSecs, scte35Message);
                         else
                             encoder.Package(markSegments, -1.0, -1.0, scte35Message);
@@ -482,19 +483,24 @@ namespace HLS
                 if(actualRead != bytesToRead)
                 {
                     Logger?.Error("[HLSPackager] -[" + Name + "] - Input buffer underfilled");
+                    if (actualRead == 0)
+                        break;
                 }
 
-                var TmpEnc = encoders.Values.ToList();
-                foreach (var encoder in TmpEnc)
+                lock (_encodeMutex)
                 {
-                    if(encoder.SourceProvider == null)
+                    var TmpEnc = encoders.Values.ToList();
+                    foreach (var encoder in TmpEnc)
                     {
-                        encoder.Init(new BufferedWaveProvider(sourceStream.WaveFormat) { DiscardOnBufferOverflow = true, ReadFully = false });
-                    }
-                    if (encoder.Enabled)
-                    {
-                        ((BufferedWaveProvider)encoder.SourceProvider).AddSamples(readBuffer, 0, actualRead);
-                        encoder.EncodeBytes(actualRead);
+                        if(encoder.SourceProvider == null)
+                        {
+                            encoder.Init(new BufferedWaveProvider(sourceStream.WaveFormat) { DiscardOnBufferOverflow = true, ReadFully = false });
+                        }
+                        if (encoder.Enabled)
+                        {
+                            ((BufferedWaveProvider)encoder.SourceProvider).AddSamples(readBuffer, 0, actualRead);
+                            encoder.EncodeBytes(actualRead);
+                        }
                     }
                 }
                 if (segmentByteCount >= segmentSizeBytes)

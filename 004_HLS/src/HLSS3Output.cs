@@ -35,7 +35,8 @@ namespace HLS
         }
         public void Dispose()
         {
-            fileTransferUtility.Dispose();
+            fileTransferUtility?.Dispose();
+            s3Client?.Dispose();
         }
 
         private Queue<(string, DateTime)> queue = new Queue<(string, DateTime)>();
@@ -48,11 +49,16 @@ namespace HLS
 
         public void AddToQueue(string item)
         {
-            if (queue.Count >= 999)
-                queue.Dequeue();
+            lock (queue)
+            {
+                if (queue.Count >= 999)
+                    queue.Dequeue();
 
-            queue.Enqueue((item, DateTime.Now));
+                queue.Enqueue((item, DateTime.Now));
+            }
         }
+
+        private string KeyPrefix => string.IsNullOrEmpty(S3Directory) ? "" : S3Directory + "/";
 
         AmazonS3Client s3Client;
         public void Init()
@@ -70,7 +76,7 @@ namespace HLS
             DeleteObjectRequest request = new DeleteObjectRequest
             {
                 BucketName = BucketName,
-                Key = S3Directory + "/" + name
+                Key = KeyPrefix + name
             };
             Task.Run(async () =>
             {
@@ -88,7 +94,7 @@ namespace HLS
                         this.AddToQueue($"[HLSS3Output] - [{this.Name}] - Failed to delete file. HTTP status code: {response.HttpStatusCode}");
                     }
                 }
-                catch (AmazonS3Exception ex)
+                catch (Exception ex)
                 {
                     HLSPackager.Logger?.Error($"[HLSS3Output] - [{this.Name}] - Error deleting file: {ex.Message}");
                     this.AddToQueue($"[HLSS3Output] - [{this.Name}] - Error deleting file from S3: {ex.Message}");
@@ -143,7 +149,7 @@ namespace HLS
             PutObjectRequest putRequest = new PutObjectRequest
             {
                 BucketName = BucketName,
-                Key = S3Directory + "/" + segmentName,
+                Key = KeyPrefix + segmentName,
                 InputStream = stream,
                 ContentType = segmentName.EndsWith(".mp3") ? "audio/mp3" : "audio/aac"
             };
@@ -163,7 +169,7 @@ namespace HLS
                         this.AddToQueue($"[HLSS3Output] - [{this.Name}] - Failed to upload segment {segmentName} to S3. HTTP status code: {response.HttpStatusCode}");
                     }
                 }
-                catch (AmazonS3Exception ex)
+                catch (Exception ex)
                 {
                     HLSPackager.Logger?.Error($"[HLSS3Output] - [{this.Name}] - Error writing Segment to S3: {ex.Message}");
                     this.AddToQueue($"[HLSS3Output] - [{this.Name}] - Error writing Segment to S3: {ex.Message}");
@@ -178,7 +184,7 @@ namespace HLS
             DeleteObjectRequest request = new DeleteObjectRequest
             {
                 BucketName = BucketName,
-                Key = S3Directory + "/" + segmentName
+                Key = KeyPrefix + segmentName
             };
 
             Task.Run(async () =>
@@ -196,7 +202,7 @@ namespace HLS
                         this.AddToQueue($"[HLSS3Output] - [{this.Name}] - Failed to delete segment {segmentName} from S3. HTTP status code: {response.HttpStatusCode}");
                     }
                 }
-                catch (AmazonS3Exception ex)
+                catch (Exception ex)
                 {
                     HLSPackager.Logger?.Error($"[HLSS3Output] - [{this.Name}] - Error deleting segment from S3: {ex.Message}");
                     this.AddToQueue($"[HLSS3Output] - [{this.Name}] - Error deleting segment from S3: {ex.Message}");
@@ -212,7 +218,7 @@ namespace HLS
             PutObjectRequest request = new PutObjectRequest
             {
                 BucketName = BucketName,
-                Key = S3Directory + "/" + name,
+                Key = KeyPrefix + name,
                 ContentBody = body,
                 ContentType = "application/x-mpegURL"
             };
@@ -232,7 +238,7 @@ namespace HLS
                         this.AddToQueue($"[HLSS3Output] - [{this.Name}] - Failed to write string to S3. HTTP status code: {response.HttpStatusCode}");
                     }
                 }
-                catch (AmazonS3Exception ex)
+                catch (Exception ex)
                 {
                     HLSPackager.Logger?.Error($"[HLSS3Output] - [{this.Name}] - Error writing playlist to S3: {ex.Message}");
                     this.AddToQueue($"[HLSS3Output] - [{this.Name}] - Error writing playlist to S3: {ex.Message}");

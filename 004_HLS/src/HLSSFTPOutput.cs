@@ -17,6 +17,8 @@ namespace HLS
         public string Name { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
+        // SHA-256 fingerprint of the server's host key as ssh-keygen -l prints it, without "SHA256:"; any other key is refused
+        public string HostKeyFingerprint { get; set; }
 
         public string Type
         {
@@ -102,6 +104,7 @@ namespace HLS
         public void Init()
         {
             _client = new SftpClient(BaseAddress, Port, UserName, Password);
+            _client.HostKeyReceived += (sender, e) => e.CanTrust = e.FingerPrintSHA256 == HostKeyFingerprint;
             _client.Connect();
             _client.ErrorOccurred += _client_ErrorOccurred;
         }

@@ -196,7 +196,7 @@ namespace Tests.HLSTests
             {
                 "ftp" => (new HLSFTPOutput { Name = name, BaseAddress = "127.0.0.1", Port = 2121, UserName = "calsania", Password = "calsania", OutputDirectory = "hls" },
                     f => File.Exists("/home/calsania/hls/" + f)),
-                "sftp" => (new HLSSFTPOutput { Name = name, BaseAddress = "127.0.0.1", Port = 2222, UserName = "calsania", Password = "calsania", OutputDirectory = "/home/calsania/hls" },
+                "sftp" => (new HLSSFTPOutput { Name = name, BaseAddress = "127.0.0.1", Port = 2222, UserName = "calsania", Password = "calsania", OutputDirectory = "/home/calsania/hls", HostKeyFingerprint = SshHostKeyFingerprint() },
                     f => File.Exists("/home/calsania/hls/" + f)),
                 "s3" => (new HLSS3Output { Name = name, BucketName = "calsania", S3AccessKey = "S3RVER", S3SecretKey = "S3RVER", RegionEndpoint = "us-east-1", S3Directory = "hls" },
                     f => s3.ListObjectsV2Async(new Amazon.S3.Model.ListObjectsV2Request { BucketName = "calsania", Prefix = "hls/" + f }).Result.S3Objects?.Any(o => o.Key == "hls/" + f) == true),
@@ -212,6 +212,40 @@ namespace Tests.HLSTests
             packager.DeleteEncoding(1);
             Eventually(() => !exists(variant + ".m3u8") && !exists(variant + "000000004.aac"), "removed");
             output.Dispose();
+        }
+
+        /// <summary>The test sshd's host key fingerprint, as ssh-keygen -l prints it</summary>
+        private static string SshHostKeyFingerprint()
+            => Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(Convert.FromBase64String(
+                File.ReadAllText("/etc/ssh/ssh_host_ed25519_key.pub").Split(' ')[1]))).TrimEnd('=');
+
+        [Fact]
+        public void SftpRefusesAServerWithAnotherHostKey()
+        {
+            var sftp = new HLSSFTPOutput { Name = "sftpkey", BaseAddress = "127.0.0.1", Port = 2222, UserName = "calsania", Password = "calsania", OutputDirectory = "/home/calsania/hls", HostKeyFingerprint = "x" + SshHostKeyFingerprint()[1..] };
+            Assert.ThrowsAny<Exception>(() => sftp.Init());
+            sftp.Dispose();
+        }
+
+        [Fact]
+        public void EmptySourceAndCueWithoutScte35DoNotStopPackaging()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            var packager = new HLSPackager("empty") { MediaSegmentDuration = TimeSpan.FromSeconds(1) };
+            packager.Init(new BufferedWaveProvider(new WaveFormat(44100, 16, 2)) { ReadFully = false });
+            packager.AddEncoding(CodecProfile.AACLC, 64000);
+            Assert.True(System.Threading.Tasks.Task.Run(() => packager.EncodeBytes(44100 * 4)).Wait(5000), "EncodeBytes returns when no data is buffered");
+
+            packager = Packager("noscte", 10, new HLSFileOutput(dir));
+            Feed(packager, 1);
+            packager.SetMetadata("CUE", "3");
+            Feed(packager, 1);
+            packager.SetMetadata("CUE", "0"); // drops the SCTE-35 message while the marked period goes on
+            packager.SetMetadata("CUE", "TRUE");
+            Feed(packager, 3);
+            Thread.Sleep(300);
+            Assert.Contains("#EXT-X-CUE-OUT-CONT: ElapsedTime=", File.ReadAllText(Path.Combine(dir, "noscte_AACLC_64000.m3u8")));
+            Directory.Delete(dir, true);
         }
 
         [Fact]
