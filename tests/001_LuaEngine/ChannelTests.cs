@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -66,6 +67,8 @@ namespace Tests.LuaEngineTests
                 var channel = new FileWatcherDataChannel(directory, "*.txt") { isEnabled = true };
                 lua.Engine.AddReceiver(channel);
                 lua.Add("onFile", "function onFile(info, id, data, length) Log('file:' .. info['Name'] .. ':' .. length) end");
+                var delivered = new System.Collections.Concurrent.ConcurrentQueue<object>();
+                channel.DataReceived += (s, e) => { delivered.Enqueue(e.Object); throw new InvalidOperationException("handler fails"); };
                 channel.Connect();
 
                 File.WriteAllText(Path.Combine(directory, "nowplaying.txt"), "abc");
@@ -75,7 +78,15 @@ namespace Tests.LuaEngineTests
                 Thread.Sleep(500);
                 Assert.Equal(runs, lua.Logs.Count); // reading the file is no change
                 Assert.True(runs <= 2, runs + " runs for one write");
+                Assert.Equal(delivered.Count, delivered.Distinct().Count()); // a failing handler gets no change again
+
                 channel.Disconnect();
+                channel.Connect();
+                File.WriteAllText(Path.Combine(directory, "next.txt"), "abcd");
+                Assert.Equal("file:next.txt:4", lua.Next("file:next.txt:4"));
+                channel.Disconnect();
+                new FileWatcherDataChannel(Path.Combine(directory, "missing"), "*").Connect();
+                Assert.Throws<IOException>(() => new RetryPattern.RetryExecutor(new RetryPattern.RetryStrategy(2, TimeSpan.Zero)).Retry(() => throw new IOException("always")));
             }
             Directory.Delete(directory, true);
         }
@@ -88,15 +99,30 @@ namespace Tests.LuaEngineTests
                 var timer = new EventTimerDataChannel { Interval = 100 };
                 lua.Engine.AddReceiver(timer);
                 lua.Add("onTick", "function onTick(id) Log('tick:' .. id) end", AvailableCallbacks.AxiaDataReceived, timer.Id);
+                lua.Add("onAny", "function onAny() Log('any') end", AvailableCallbacks.AxiaDataReceived);
                 timer.Connect();
                 for (int i = 0; i < 3; i++)
                     Assert.Equal("tick:1", lua.Next("tick:", 1000));
 
+                Assert.DoesNotContain("any", lua.Logs);
                 timer.Disconnect();
                 Thread.Sleep(150);
                 while (lua.Logs.TryTake(out _)) { }
                 Assert.Throws<TimeoutException>(() => lua.Next("tick:", 300));
             }
+        }
+
+        [Fact]
+        public void DisabledTcpClientStopsRetrying()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, LuaHarness.FreePort());
+            var channel = new TcpRxClientDataChannel { IPAddress = IPAddress.Loopback, Port = ((IPEndPoint)listener.LocalEndpoint).Port, RetryInterval = 1000 };
+            channel.Connect(); // nobody listens: a retry is pending
+            channel.Enabled = false;
+            listener.Start();
+            Thread.Sleep(1500);
+            Assert.False(listener.Pending());
+            listener.Stop();
         }
 
         [Fact]

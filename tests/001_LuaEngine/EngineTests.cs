@@ -77,12 +77,13 @@ namespace Tests.LuaEngineTests
                   end", receiver: 0);
                 Assert.True(lua.Engine.RunScript("meta"));
                 lua.Engine.SetMetadataByTime(1, "bytime", "yes", DateTime.Now.AddMilliseconds(200));
+                lua.Engine.SetMetadataByTime(1, "late", "yes", DateTime.Now.AddSeconds(-1), "d4"); // due already: now
 
                 var received = new List<string>();
                 while (packager.Updates.TryTake(out string update, 2000))
                     received.Add(update);
                 Assert.Equal(new[] { "title=Song", "artist=Band" }, received.Take(2));
-                Assert.Equal(new[] { "bytime=yes", "later=yes", "tablelater=yes" }, received.Skip(2).Order());
+                Assert.Equal(new[] { "bytime=yes", "late=yes", "later=yes", "tablelater=yes" }, received.Skip(2).Order());
                 Assert.True(lua.Logged("couldn't find Packager with ID 9"));
             }
         }
@@ -98,14 +99,17 @@ namespace Tests.LuaEngineTests
                     Log('v:' .. LoadOrCreatePersistantVariable('count'))
                     LoadOrCreatePersistantVariable('gone', 'x')
                     DeletePersistantVariable('gone')
+                    UpdatePersistantVariable('fresh', '1')
+                    Log('v:' .. LoadOrCreatePersistantVariable('fresh'))
                   end", receiver: 0);
                 lua.Engine.RunScript("vars");
                 Assert.Equal("v:5", lua.Next("v:"));
                 Assert.Equal("v:6", lua.Next("v:"));
+                Assert.Equal("v:1", lua.Next("v:"));
 
                 var second = lua.NewEngine();
                 var variables = second.GetAllCurrentVariables();
-                Assert.Equal("6", Assert.Single(variables).Value);
+                Assert.Equal(new[] { "1", "6" }, variables.Select(v => v.Value.ToString()).Order());
                 Assert.Equal("", second.LoadOrCreatePersistantVariable("gone"));
                 second.Dispose();
             }

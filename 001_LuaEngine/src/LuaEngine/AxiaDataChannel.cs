@@ -81,11 +81,15 @@ namespace LuaEngine
                 ResponseObject response = new ResponseObject();
 
                 string[] fields = line.Split(new[] { ' ' }, 2);
+                if (fields.Length < 2)
+                    continue;
                 switch (fields[0])
                 {
                     case "GPO":
                         response.TypeEnum = ResponseType.GPO;
                         var gpo = new GPIO(false, fields[1]);
+                        if (gpo.Pins == null)
+                            break;
                         GPOs[gpo.PORT] = gpo;
                         response.Response = gpo;
                         list.Add(response);
@@ -94,6 +98,8 @@ namespace LuaEngine
                     case "GPI":
                         response.TypeEnum = ResponseType.GPI;
                         var gpi = new GPIO(true, fields[1]);
+                        if (gpi.Pins == null)
+                            break;
                         response.Response = gpi;
                         GPIs[gpi.PORT] = gpi;
                         list.Add(response);

@@ -145,19 +145,25 @@ namespace LuaEngine
                 Engine.Logger?.Debug(this.ToString() + " File Changed:" + e.Name);
             }
 
-            this.retryExecutor.Retry(() =>
+            byte[] result = null;
+            long split = 0;
+            try
             {
-                FileStream f = new FileStream(e.FullPath, FileMode.Open, FileAccess.Read);
-                byte[] result = null;
-                BinaryReader br = new BinaryReader(f);
-                long split = new FileInfo(e.FullPath).Length;
-                result = br.ReadBytes((int)split);
-                f.Dispose();
-                br.Dispose();
-
+                this.retryExecutor.Retry(() =>
+                {
+                    FileStream f = new FileStream(e.FullPath, FileMode.Open, FileAccess.Read);
+                    BinaryReader br = new BinaryReader(f);
+                    split = new FileInfo(e.FullPath).Length;
+                    result = br.ReadBytes((int)split);
+                    f.Dispose();
+                    br.Dispose();
+                });
                 this.DataReceived?.Invoke(this, new DataReceivedEventArgs() { Data = result, Length = (int)split, IP = "127.0.0.1", Port = 0, Object = e });
-
-            });
+            }
+            catch (Exception ex)
+            {
+                Engine.Logger?.Error(this.ToString() + " Failed to handle the change of " + e.Name, ex);
+            }
 
         }
 
@@ -253,6 +259,14 @@ namespace LuaEngine
         public event EventHandler<DataReceivedEventArgs> DataReceived;
         public void Connect()
         {
+            if (this.fileSystemWatcher == null && Directory.Exists(this._filePath))
+            {
+                this.BuildFileWatcher(this._filePath, this._filter);
+            }
+            if (this.fileSystemWatcher == null)
+            {
+                return;
+            }
 
             if (isEnabled)
             {
@@ -270,6 +284,7 @@ namespace LuaEngine
             if (this.fileSystemWatcher != null)
             {
                 this.fileSystemWatcher.Dispose();
+                this.fileSystemWatcher = null;
             }
         }
     }
@@ -500,6 +515,8 @@ namespace LuaEngine
             {
                 ConnectionException?.Invoke(this, ex);
                 this.Disconnect();
+                this.tcpClient?.Dispose();
+                this.tcpClient = null;
                 if (MaintainConnection)
                 {
                     reconnectTimer = new Timer(_retryinterval);
@@ -639,6 +656,11 @@ namespace LuaEngine
                 ConnectionStatusChanged?.Invoke(this, new ConnectionStatusChangedEventArgs(ConnectionStatus.Disconnected));
             }
             this.State = ConnectionStatus.Disconnected;
+            if (!MaintainConnection)
+            {
+                reconnectTimer?.Dispose();
+                reconnectTimer = null;
+            }
 
             if (IsConnected)
             {
@@ -681,7 +703,10 @@ namespace LuaEngine
 
         public event EventHandler<ConnectedClientChangedEventArgs> ConnectedClientChanged;
 
-        public IPEndPoint[] ConnectedClients => clients.Select(client => client.RemoteEndpoint).ToArray();
+        public IPEndPoint[] ConnectedClients
+        {
+            get { lock (clients) return clients.Select(client => client.RemoteEndpoint).ToArray(); }
+        }
 
         public bool IsConnected { get; private set; } = false;
 
@@ -696,7 +721,7 @@ namespace LuaEngine
                 _port = value;
                 if (IsConnected)
                 {
-                    this.clients.Clear();
+                    this.Disconnect();
                     this.Connect();
                 }
             }
@@ -736,7 +761,7 @@ namespace LuaEngine
                 _bindaddress = value;
                 if (IsConnected)
                 {
-                    this.clients.Clear();
+                    this.Disconnect();
                     this.Connect();
                 }
             }
@@ -779,13 +804,13 @@ namespace LuaEngine
 
         public void BroadcastMessage(string msg)
         {
-            this.clients.ForEach(clients =>
+            foreach (var client in ClientsSnapshot())
             {
-                if (clients.IsConnected)
+                if (client.IsConnected)
                 {
-                    clients.Send(msg);
+                    client.Send(msg);
                 }
-            });
+            }
         }
 
         private void AcceptTcpClient(IAsyncResult ar)
@@ -799,15 +824,18 @@ namespace LuaEngine
                 rxclient.DataReceived += RxClient_DataReceived;
                 rxclient.ConnectionException += RxClient_ConnectionException;
                 rxclient.ConnectionEnded += RxClient_ConnectionEnded;
+                lock (this.clients)
+                {
+                    this.clients.Add(rxclient);
+                }
                 rxclient.Connect();
-                this.clients.Add(rxclient);
                 NewClientConnected?.Invoke(this, rxclient);
                 if (LoggingEnabled)
                 {
 
                     Engine.Logger?.Info(this.ToString() + " Accepted connection from " + rxclient.RemoteEndpoint?.ToString());
                 }
-                this.ConnectedClientChanged?.Invoke(this, new ConnectedClientChangedEventArgs(this.clients.Count));
+                this.ConnectedClientChanged?.Invoke(this, new ConnectedClientChangedEventArgs(ClientsSnapshot().Length));
 
             }
             catch (Exception ex)
@@ -839,7 +867,18 @@ namespace LuaEngine
         {
             TcpRxClientDataChannel client = (TcpRxClientDataChannel)sender;
             Engine.Logger?.Info(this.ToString() + " Connection ended " + client.RemoteEndpoint?.ToString());
-            this.clients.Remove(client);
+            lock (this.clients)
+            {
+                this.clients.Remove(client);
+            }
+        }
+
+        private TcpRxClientDataChannel[] ClientsSnapshot()
+        {
+            lock (this.clients)
+            {
+                return this.clients.ToArray();
+            }
         }
 
 
@@ -862,11 +901,14 @@ namespace LuaEngine
 
                 server?.Stop();
 
-                foreach (TcpRxClientDataChannel client in this.clients.ToArray())
+                foreach (TcpRxClientDataChannel client in ClientsSnapshot())
                 {
                     client.Disconnect();
                 }
-                this.clients.Clear();
+                lock (this.clients)
+                {
+                    this.clients.Clear();
+                }
             }
         }
 

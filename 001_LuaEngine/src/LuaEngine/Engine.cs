@@ -547,7 +547,7 @@ namespace LuaEngine
 					{
 						if (s.Enabled)
 						{
-							if ((s.DataReceiverId.Equals(-1)) || s.DataReceiverId.Equals(source.Id))
+							if (s.DataReceiverId.Equals(source.Id))
 							{
 								return true;
 							}
@@ -635,7 +635,7 @@ namespace LuaEngine
 			Logger?.Info($"[LuaEngine] - Setting MetaTable with delay {delay}ms {JsonConvert.SerializeObject(table)} with id {identifier}");
 			identifier = identifier ?? Guid.NewGuid().ToString();
 
-			Timer timer = new Timer(_ => { SetMetadataTable(Id, table, identifier); }, null, delay, Timeout.Infinite);
+			Timer timer = new Timer(_ => { lock (state) { SetMetadataTable(Id, table, identifier); } }, null, Timeout.Infinite, Timeout.Infinite);
 
 			if (activeTimers.TryGetValue(identifier, out var existingTimer))
 			{
@@ -644,6 +644,7 @@ namespace LuaEngine
 			}
 
 			activeTimers.AddOrUpdate(identifier, timer, (key, _) => timer);
+			timer.Change(Math.Max(0, delay), Timeout.Infinite);
 		}
 
 		public void SetMetadataTableByTime(int Id, LuaTable table, DateTime DueTime, string identifier = null)
@@ -704,7 +705,7 @@ namespace LuaEngine
 		{
 			identifier = identifier ?? Guid.NewGuid().ToString();
 
-			Timer timer = new Timer(_ => { SetMetadata(id, Key, Value, identifier); }, null, delay, Timeout.Infinite);
+			Timer timer = new Timer(_ => { SetMetadata(id, Key, Value, identifier); }, null, Timeout.Infinite, Timeout.Infinite);
 			if (activeTimers.TryGetValue(identifier, out var existingTimer))
 			{
 				existingTimer.Dispose();
@@ -712,6 +713,7 @@ namespace LuaEngine
 			}
 
 			activeTimers.AddOrUpdate(identifier, timer, (key, _) => timer);
+			timer.Change(Math.Max(0, delay), Timeout.Infinite);
 		}
 
 		public void SetMetadataByTime(int id, string Key, string Value, DateTime DueTime, string identifier = null)
@@ -873,11 +875,12 @@ namespace LuaEngine
 				{
 					persistantVariable.Value = newValue;
 					persistantVariable.UpdatedAt = DateTime.UtcNow;
-					persistantVariable.DataType = newValue.GetType().Name;
+					persistantVariable.DataType = newValue != null ? newValue.GetType().Name : "String";
 					collection.Update(persistantVariable);
 				}
 				else
 				{
+					db.Dispose(); // LoadOrCreatePersistantVariable opens the file itself
 					LoadOrCreatePersistantVariable(name, newValue);
 				}
 			}

@@ -27,7 +27,7 @@ namespace RetryPattern
                 {
                     Console.WriteLine(e.Message);
                     if (count == max)
-                        break;
+                        throw;
                     Task.Delay(interval).Wait();
                     continue; 
                 }
