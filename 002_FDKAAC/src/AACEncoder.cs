@@ -89,12 +89,16 @@ namespace FDKAAC
             encoder.Prime();
 
 
+            timer?.Dispose();
             if (internallyTriggered)
                 timer = new Threading.Timer(_ =>
                 {
-                    int encodedSize = 0;
-                    byte[] encoded = EncodeSamples((int)(SourceStream.WaveFormat.SampleRate * 20 / 1000d), ref encodedSize);
-                    DataAvailable?.Invoke(this, new DataAvailableEventArgs(encoded, encodedSize));
+                    lock (spareAudio) // one tick at a time: the ticks share the buffers
+                    {
+                        int encodedSize = 0;
+                        byte[] encoded = EncodeSamples((int)(SourceStream.WaveFormat.SampleRate * 20 / 1000d), ref encodedSize);
+                        DataAvailable?.Invoke(this, new DataAvailableEventArgs(encoded, encodedSize));
+                    }
                 }, null, 0, 20);
 
             PlaybackState = PlaybackState.Playing;
@@ -150,7 +154,7 @@ namespace FDKAAC
 
             // Encode the data, storing the spare for the next pass
 
-            while (_frameInputBuffer.Length - consumed > encoder.FrameSize)
+            while (ByteCount - consumed > encoder.FrameSize)
             {
                 int thisEncodedSize = 0;
                 int thisConsumed = 0;
@@ -159,7 +163,7 @@ namespace FDKAAC
                 encodedSize += thisEncodedSize;
                 consumed += thisConsumed * 2;
             }
-            spareAudio.Write(_frameInputBuffer, consumed, _frameInputBuffer.Length - consumed);
+            spareAudio.Write(_frameInputBuffer, consumed, ByteCount - consumed);
 
             bytesConsumed = sourceRead;
 
@@ -181,7 +185,7 @@ namespace FDKAAC
             }
             // Read the data from spares and source
             int read = spareAudio.Read(_frameInputBuffer, priming, spareAudio.Count);
-            int sourceRead = SourceStream.Read(_frameInputBuffer, read, _frameInputBuffer.Length - priming - read);
+            int sourceRead = SourceStream.Read(_frameInputBuffer, read, FrameSize - priming - read);
 
             if (sourceRead + read < FrameSize)
             {

@@ -62,10 +62,10 @@ namespace FDKAAC
             ACT_SIDE = 0x02,
             ACT_BACK = 0x03,
             ACT_LFE = 0x04,
+            ACT_TOP = 0x10,
             ACT_FRONT_TOP = 0x11,
             ACT_SIDE_TOP = 0x12,
-            ACT_BACK_TOP = 0x13,
-            ACT_TOP = 0x14
+            ACT_BACK_TOP = 0x13
         }
 
         public static readonly Dictionary<AACModes, AUDIO_OBJECT_TYPE> AACAOTMap = new Dictionary<AACModes, AUDIO_OBJECT_TYPE>

@@ -219,7 +219,10 @@ namespace FDKAAC
             var bytes_valid = fill(data, 0, length);
             while (bytes_valid > 0)
             {
+                int left = bytes_valid;
                 bytes_valid = fill(data, length - bytes_valid, bytes_valid);
+                if (bytes_valid == left)
+                    break; // the decoder's input buffer is full: decode it, then fill the rest
             }
 
             Int16[] decodedFrame = new Int16[0];
@@ -238,6 +241,8 @@ namespace FDKAAC
                 {
                     decodedFrame = new Int16[MaxDecodedFrameSize];
                     validFrames = decode_frame(decodedFrame, decodedFrame.Length, 0);
+                    if (!IsOutputValid(validFrames))
+                        break; // no whole frame yet: initialise on the next one
                     streamInfohandle = aacDecoder_GetStreamInfo(handle);
                     CStreamInfoObj = new CStreamInfo(streamInfohandle);
                     requiresInitialisation = false;
@@ -269,7 +274,8 @@ namespace FDKAAC
 
             // Query the ancillary data from the decoder for this frame.
             validFrames = Error.AAC_DEC_OK;
-            IntPtr ancData = Marshal.AllocHGlobal(IntPtr.Size);
+            IntPtr ancBuffer = Marshal.AllocHGlobal(IntPtr.Size);
+            IntPtr ancData = ancBuffer; // aacDecoder_AncDataGet points it into the decoder's own buffer
             int sizeRead = 0;
             for (int a = 0; a < 8; a++)
             {
@@ -288,7 +294,7 @@ namespace FDKAAC
                     ancillaryData.Write(temp, 0, thisSize);
                 }
             }
-            Marshal.FreeHGlobal(ancData);
+            Marshal.FreeHGlobal(ancBuffer);
 
             if (sizeRead > 0)
             {
@@ -298,6 +304,9 @@ namespace FDKAAC
 
                 DataAvailable?.Invoke(this, new DataAvailableEventArgs(temp, temp.Length));
             }
+
+            if (bytes_valid > 0)
+                Decode(data, length - bytes_valid, bytes_valid);
         }
 
         public void Dispose()

@@ -73,7 +73,7 @@ namespace FDKAAC
             SBR = 0x0002,
             PS = 0x0004,
             MPS = 0x0008,
-            Metadata = 0x000A
+            Metadata = 0x0010
         }
 
         private enum AACENC_PARAM
@@ -249,6 +249,10 @@ namespace FDKAAC
         {
             handle = new IntPtr();
             var result = aacEncOpen(ref handle, modules, (uint)(aacChannels | (sbrChannels << 8)));
+            if (result != Error.AACENC_OK)
+            {
+                throw new Exception(result.ToString());
+            }
 
             result = aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_AFTERBURNER, 0x01);
             if (result != Error.AACENC_OK)
@@ -257,6 +261,10 @@ namespace FDKAAC
             }
 
             result = aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_TRANSMUX, (uint)_transportMux);
+            if (result != Error.AACENC_OK)
+            {
+                throw new Exception(result.ToString());
+            }
 
             result = aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_METADATA_MODE, 0x00);
             if (result != Error.AACENC_OK)
@@ -303,11 +311,12 @@ namespace FDKAAC
                 aacEncEncode(handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
                 InfoStruct info = new InfoStruct();
                 aacEncInfo(handle, ref info);
-                var frames = ((length / (Channels * 2)) + (int)info.inBufFillLevel) / info.frameLength;
+                var frames = ((length / (info.inputChannels * 2)) + (int)info.inBufFillLevel) / info.frameLength;
                 var ancillarySize = Math.Min(ancillaryData.Count, (int)maxAncillaryBytesPerFrame * frames);
 
                 var ancillaryBuffer = new byte[ancillarySize];
                 ancillaryData.Read(ancillaryBuffer, 0, ancillarySize);
+                inArgs.AncillaryBytes = ancillarySize;
                 inBufferDescription = new BufferDescription
                 {
                     BufferCount = 2,
@@ -362,6 +371,8 @@ namespace FDKAAC
             Error result = aacEncEncode(handle, ref inDescription, ref outDescription, ref inArgs, ref outArgs);
             if (result != Error.AACENC_OK)
             {
+                inBufferDescription.Dispose();
+                outBufferDescription.Dispose();
                 throw new Exception(result.ToString());
             }
             inBufferDescription.UpdateFromBufferDescription();
@@ -394,10 +405,14 @@ namespace FDKAAC
             {
                 if (_mode != value)
                 {                    
-                    _mode = value;
-                    aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_AOT, 
-                        (uint)Common.AACAOTMap[_mode]
+                    var result = aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_AOT, 
+                        (uint)Common.AACAOTMap[value]
                         );
+                    if (result != Error.AACENC_OK)
+                    {
+                        throw new Exception(result.ToString());
+                    }
+                    _mode = value;
                     requiresPriming = true;
                 }                
             }
@@ -435,8 +450,12 @@ namespace FDKAAC
             {
                 if (_channels != value)
                 {
+                    var result = aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_CHANNELMODE, (uint)value);
+                    if (result != Error.AACENC_OK)
+                    {
+                        throw new Exception(result.ToString());
+                    }
                     _channels = value;
-                    aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_CHANNELMODE, (uint)_channels);
                     requiresPriming = true;
                 }
             }
@@ -452,8 +471,12 @@ namespace FDKAAC
             {
                 if (_sampleRate != value)
                 {
+                    var result = aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_SAMPLERATE, (uint)value);
+                    if (result != Error.AACENC_OK)
+                    {
+                        throw new Exception(result.ToString());
+                    }
                     _sampleRate = value;
-                    aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_SAMPLERATE, (uint)_sampleRate);
                     requiresPriming = true;
                 }
             }
@@ -469,8 +492,12 @@ namespace FDKAAC
             {
                 if (_bitrate != value)
                 {
+                    var result = aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_BITRATE, (uint)value);
+                    if (result != Error.AACENC_OK)
+                    {
+                        throw new Exception(result.ToString());
+                    }
                     _bitrate = value;
-                    aacEncoder_SetParam(handle, AACENC_PARAM.AACENC_BITRATE, (uint)_bitrate);
                     requiresPriming = true;
                 }
             }

@@ -54,6 +54,37 @@ namespace Tests.FDKAACTests
             encoder.Dispose();
         }
 
+        [Fact]
+        public void EncodeBytesWithAncillaryDataDecodesFromPartialAndLargeChunks()
+        {
+            var encoder = new AacEncoder(AACModes.AACLC, 128000, false);
+            encoder.Init(Audio.Sine(44100, 2, 2.0));
+            encoder.EncodeData(System.Text.Encoding.ASCII.GetBytes("now playing"), 0, 11);
+            var stream = new MemoryStream();
+            int size = 0, consumed = 0;
+            foreach (int seconds in new[] { 15, 15 }) // the second call finds only 0.5 s left in the source
+            {
+                byte[] encoded = encoder.EncodeBytes(seconds * 44100 * 4 / 10, ref size, ref consumed);
+                stream.Write(encoded, 0, size);
+            }
+            encoder.Dispose();
+
+            var decoder = new AacDecoder();
+            var ancillary = new MemoryStream();
+            decoder.AncillaryDataEvent += (s, e) => ancillary.Write(e.Data, 0, e.Data.Length);
+            byte[] adts = stream.ToArray();
+            int first = (adts[3] & 3) << 11 | adts[4] << 3 | adts[5] >> 5; // the ADTS frame length
+            decoder.Decode(adts[..10], 0, 10); // no whole frame yet
+            decoder.Decode(adts[10..first], 0, first - 10);
+            decoder.Decode(adts[first..], 0, adts.Length - first); // more than the decoder's input buffer holds
+            Assert.Equal("now playing", System.Text.Encoding.ASCII.GetString(ancillary.ToArray()));
+            Assert.InRange(decoder.Count / 4.0 / 44100, 1.9, 2.1);
+            var pcm = new byte[decoder.Count];
+            decoder.Read(pcm, 0, pcm.Length);
+            Assert.InRange(Audio.Frequency(pcm, decoder.WaveFormat, 0.5, 1.5), 437, 443);
+            decoder.Dispose();
+        }
+
         /// <summary>
         /// Wraps a raw access unit in an ADTS header made from the core object type, rate and channels of its AudioSpecificConfig
         /// </summary>

@@ -81,10 +81,13 @@ namespace LameDLLWrap
         public void Dispose()
         {
             timer?.Dispose();
-            if (handle != IntPtr.Zero)
+            lock (spareAudio)
             {
-                lame_close(handle);
-                handle = IntPtr.Zero;
+                if (handle != IntPtr.Zero)
+                {
+                    lame_close(handle);
+                    handle = IntPtr.Zero;
+                }
             }
         }
 
@@ -120,12 +123,18 @@ namespace LameDLLWrap
 
         public void Play()
         {
+            timer?.Dispose();
             if (internallyTriggered)
                 timer = new Threading.Timer(_ =>
                 {
-                    int encodedSize = 0;
-                    byte[] encoded = EncodeSamples((int)(SourceStream.WaveFormat.SampleRate * 20 / 1000d), ref encodedSize);
-                    DataAvailable?.Invoke(this, new DataAvailableEventArgs(encoded, encodedSize));
+                    lock (spareAudio) // one tick at a time, and none once the encoder is closed
+                    {
+                        if (handle == IntPtr.Zero)
+                            return;
+                        int encodedSize = 0;
+                        byte[] encoded = EncodeSamples((int)(SourceStream.WaveFormat.SampleRate * 20 / 1000d), ref encodedSize);
+                        DataAvailable?.Invoke(this, new DataAvailableEventArgs(encoded, encodedSize));
+                    }
                 }, null, 0, 20);
 
             PlaybackState = PlaybackState.Playing;
