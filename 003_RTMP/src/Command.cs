@@ -98,7 +98,7 @@ namespace RTMP
         internal static createStream Deserialize(byte[] payload, ref int offset, int transactionId)
         {
             var skipNull = AMF0Converter.DeserializeProperty(payload, ref offset);
-            return new createStream { };
+            return new createStream { TransactionID = transactionId };
         }
         internal override byte[] Serialize()
         {
@@ -120,7 +120,8 @@ namespace RTMP
         internal static deleteStream Deserialize(byte[] payload, ref int offset, int transactionId)
         {
             var skipNull = AMF0Converter.DeserializeProperty(payload, ref offset);
-            return new deleteStream { };
+            var streamId = AMF0Converter.DeserializeProperty(payload, ref offset);
+            return new deleteStream { TransactionID = transactionId, StreamId = (uint)(double)streamId };
         }
         internal override byte[] Serialize()
         {
@@ -187,7 +188,7 @@ namespace RTMP
         {
             get
             {
-                if (Information != null) return ((MessageObject)Information).Convert<ResultInformation>();
+                if (Information != null) return (ResultInformation)Information;
                 return null;
 
             }
@@ -209,7 +210,7 @@ namespace RTMP
         {
             get
             {
-                if (Information != null) return ((MessageObject)Information).Convert<ResultInformation>();
+                if (Information != null) return (ResultInformation)Information;
                 return null;
             }
         }

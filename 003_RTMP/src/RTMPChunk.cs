@@ -55,6 +55,8 @@ namespace RTMP
         /// <summary>The timestamp delta of a fmt 1 or 2 header</summary>
         public uint TimeStampDelta { get; set; }
         public uint MessageLength { get; set; }
+        /// <summary>Whether the header carried an extended timestamp, which its fmt 3 chunks then repeat</summary>
+        public bool Extended { get; set; }
         public byte[] Payload { get; set; } = new byte[0];
         public RTMPChunkHeader MessageHeader { get; set; } = new RTMPChunkHeader();
 
@@ -95,6 +97,8 @@ namespace RTMP
             var chunk = new RTMPChunk();
             chunk.MessageHeader.Format = (RTMPChunkType0)(data[offset] >> 6);
             chunk.ChunkStream = (uint)(data[offset++] & 0x3F);
+            if (count - offset < (chunk.ChunkStream == 0 ? 1 : chunk.ChunkStream == 1 ? 2 : 0))
+                throw new RTMPException("Chunk header truncated");
             if (chunk.ChunkStream == 0)
                 chunk.ChunkStream = 64u + data[offset++];
             else if (chunk.ChunkStream == 1)
@@ -121,14 +125,28 @@ namespace RTMP
 
             if (timestamp == ExtendedTimestamp)
             {
+                if (count - offset < 4)
+                    throw new RTMPException("Chunk header truncated");
                 timestamp = ReadBigEndian(data, offset, 4);
                 offset += 4;
+                chunk.Extended = true;
             }
             if (chunk.MessageHeader.Format == RTMPChunkType0.TYPE_0_FULL)
                 chunk.TimeStamp = timestamp;
             else
                 chunk.TimeStampDelta = timestamp;
             return chunk;
+        }
+
+        /// <summary>
+        /// Reads past the extended timestamp a fmt 3 chunk repeats when its stream's last header had one
+        /// </summary>
+        public void ReadExtendedTimestamp(byte[] data, ref int offset, int count)
+        {
+            if (count - offset < 4)
+                throw new RTMPException("Chunk header truncated");
+            offset += 4;
+            Extended = true;
         }
 
         private byte[] BasicHeader(RTMPChunkType0 format)

@@ -11,6 +11,8 @@ namespace RTMP
         private readonly Queue<RTMPChunk> queue = new Queue<RTMPChunk>();
         private readonly AutoResetEvent sendSignal;
         private RTMPChunk previous;
+        private readonly List<byte> message = new List<byte>();
+        private RTMPChunk messageChunk;
 
         public uint Id { get; }
 
@@ -81,6 +83,32 @@ namespace RTMP
                     break;
             }
             previous = chunk;
+        }
+
+        /// <summary>Whether the last header read on this stream had an extended timestamp</summary>
+        public bool Extended => previous != null && previous.Extended;
+
+        /// <summary>
+        /// The payload bytes the chunk just read carries: the rest of its message, at most the peer's chunk size
+        /// </summary>
+        public int ChunkPayloadLength(int chunkSize)
+        {
+            return (int)System.Math.Min(chunkSize, previous.MessageLength - message.Count);
+        }
+
+        /// <summary>
+        /// Adds payload bytes to the message being read on this stream; returns the message once it is whole
+        /// </summary>
+        public RTMPChunk AddPayload(byte[] data, int offset, int count)
+        {
+            if (message.Count == 0)
+                messageChunk = previous;
+            message.AddRange(new System.ArraySegment<byte>(data, offset, count));
+            if (message.Count < messageChunk.MessageLength)
+                return null;
+            messageChunk.Payload = message.ToArray();
+            message.Clear();
+            return messageChunk;
         }
     }
 }

@@ -146,7 +146,7 @@ namespace RTMP
 									SendC2();
 								}
 							}
-							if ((buf.Length - offset) <= 0)
+							if (offset == 0 || (buf.Length - offset) <= 0)
 							{
 								break; //didn't get all the data we expected, wait for next packet
 							}

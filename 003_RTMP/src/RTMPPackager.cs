@@ -271,7 +271,8 @@ namespace RTMP
                 Output.CodecMetaData = codecMetaData;
                 Output.Connect();
             }
-            rtmpSockets.Add(Output.Id, Output);
+            lock (rtmpSockets)
+                rtmpSockets.Add(Output.Id, Output);
         }
 
         public void DeleteOutput(int Id)
@@ -279,7 +280,8 @@ namespace RTMP
             if (rtmpSockets.TryGetValue(Id, out var rtmpSocket))
             {
                 Logger?.Info($"Packager:{Name} - removing output {rtmpSocket.Name}");
-                rtmpSockets.Remove(Id);
+                lock (rtmpSockets)
+                    rtmpSockets.Remove(Id);
             }
             else
             {
@@ -316,9 +318,10 @@ namespace RTMP
             if (period <= TimeSpan.Zero) return;
 
             markReturnTime = DateTime.Now + period;
+            endTimer?.Dispose(); // the newer mark replaces a pending one
             endTimer = new Timer(_ =>
             {
-                endTimer.Dispose();
+                endTimer?.Dispose();
                 endTimer = null;
 
             }, null, period, TimeSpan.FromMilliseconds(-1));
@@ -347,23 +350,26 @@ namespace RTMP
                 }
                 if (encodedSize != 0)
                 {
-                    foreach (RTMPSocket rtmpSocket in rtmpSockets.Values)
+                    lock (rtmpSockets)
                     {
-                        if (!rtmpSocket.AudioSpecificConfigSet)
+                        foreach (RTMPSocket rtmpSocket in rtmpSockets.Values)
                         {
-                            if (Encoder.GetType() == typeof(AacEncoder))
-                                rtmpSocket.SetSpecificConfig(((AacEncoder)Encoder).AudioSpecificConfig);
-                            rtmpSocket.AudioSpecificConfigSet = true;
-                        }
-                        try
-                        {
-                            var deltaTime = _frameTime + _frameRemainder;
-                            _frameRemainder = deltaTime - Math.Truncate(deltaTime);
-                            rtmpSocket.SendAudio(encodedFrame, encodedSize, RTMPSocket.AudioControlByte(sourceStream.WaveFormat, profile), (uint)deltaTime);
-                        }
-                        catch (Exception ex)
-                        {
-                            Logger?.Error($"Exception occured while sending {encodedSize} bytes on {rtmpSocket.ToString()}", ex);
+                            if (!rtmpSocket.AudioSpecificConfigSet)
+                            {
+                                if (Encoder.GetType() == typeof(AacEncoder))
+                                    rtmpSocket.SetSpecificConfig(((AacEncoder)Encoder).AudioSpecificConfig);
+                                rtmpSocket.AudioSpecificConfigSet = true;
+                            }
+                            try
+                            {
+                                var deltaTime = _frameTime + _frameRemainder;
+                                _frameRemainder = deltaTime - Math.Truncate(deltaTime);
+                                rtmpSocket.SendAudio(encodedFrame, encodedSize, RTMPSocket.AudioControlByte(sourceStream.WaveFormat, profile), (uint)deltaTime);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger?.Error($"Exception occured while sending {encodedSize} bytes on {rtmpSocket.ToString()}", ex);
+                            }
                         }
                     }
                 }

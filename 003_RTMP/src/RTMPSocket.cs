@@ -58,6 +58,11 @@ namespace RTMP
 
 		byte[] AudioSpecificConfig;
 		private uint receivedSinceAck = 0;
+		private uint receivedTotal = 0;
+		// what a receive left unread: the start of a chunk header, or the payload still to come of a chunk on rxStream
+		private byte[] rxCarry = new byte[0];
+		private RTMPChunkStream rxStream;
+		private int rxPayloadLeft = 0;
 		private string authMode = null;
 		private string salt = null;
 		private string opaque = null;
@@ -171,6 +176,12 @@ namespace RTMP
 			lastTransactionIndex = 0;
 			AudioChunksTillConfig = 0;
 			maxChunkSizeOut = 128;
+			maxChunkSizeIn = 128;
+			receivedSinceAck = 0;
+			receivedTotal = 0;
+			rxCarry = new byte[0];
+			rxPayloadLeft = 0;
+			RxChunkStreams.Clear();
 
 			start = DateTime.UtcNow;
 
@@ -250,6 +261,8 @@ namespace RTMP
 					goto default;
 				default:
 					State = ClientState.STATE_STOPPED;
+					cancellationTokenSource?.Cancel(); // ends the transmit thread
+					autoResetEvent.Set();
 					sentCommands?.Clear();
 					tcpClient?.Close();
 					tcpClient?.Dispose();
@@ -381,7 +394,7 @@ namespace RTMP
 			}
 			catch (Exception ex)
 			{
-				if (ex.GetType() == typeof(ThreadAbortException)) { return; }
+				if (ex.GetType() == typeof(ThreadAbortException) || cancellationTokenSource.IsCancellationRequested) { return; }
 				RTMPPackager.Logger?.Error(this + " exception sending message. Restarting socket", ex);
 				Reconnect(10);
 			}
@@ -402,43 +415,62 @@ namespace RTMP
 				byte[] buf = (byte[])ar.AsyncState;
 
 				receivedSinceAck += (uint)reccount;
+				receivedTotal += (uint)reccount;
 
+				byte[] data = rxCarry.Concat(buf.Take(reccount)).ToArray();
 				int offset = 0;
-				while (reccount - offset > 0)
+				while (data.Length - offset > 0)
 				{
-
-					RTMPChunk chunk = RTMPChunk.FromBytes(buf, ref offset, reccount);
-					if (RxChunkStreams.ContainsKey(chunk.ChunkStream))
+					if (rxPayloadLeft == 0)
 					{
-						RxChunkStreams[chunk.ChunkStream].ProcessRx(chunk);
-					}
-					else
-					{
-						// chunk stream doesn't yet exist. Must be fmt 0 to succeed
-						if (chunk.MessageHeader.Format == RTMPChunkType0.TYPE_0_FULL)
+						int start = offset;
+						RTMPChunk chunk;
+						try
 						{
-							RxChunkStreams[chunk.ChunkStream] = new RTMPChunkStream(chunk);
+							chunk = RTMPChunk.FromBytes(data, ref offset, data.Length);
+							rxStream = RxChunkStreams.TryGetValue(chunk.ChunkStream, out var known) ? known : null;
+							if (chunk.MessageHeader.Format == RTMPChunkType0.TYPE_3_CONTINUATION && rxStream != null && rxStream.Extended)
+								chunk.ReadExtendedTimestamp(data, ref offset, data.Length);
+						}
+						catch (RTMPException)
+						{
+							offset = start; // the header is cut short: read it whole with the next receive
+							break;
+						}
+						if (rxStream != null)
+						{
+							rxStream.ProcessRx(chunk);
 						}
 						else
 						{
-							// problem. drop chunk and continue
-							continue;
+							// chunk stream doesn't yet exist. Must be fmt 0 to succeed
+							if (chunk.MessageHeader.Format == RTMPChunkType0.TYPE_0_FULL)
+							{
+								rxStream = RxChunkStreams[chunk.ChunkStream] = new RTMPChunkStream(chunk);
+							}
+							else
+							{
+								// problem: its payload length is unknown, so nothing after it can be read
+								throw new RTMPException("Chunk for unknown chunk stream " + chunk.ChunkStream);
+							}
 						}
+						rxPayloadLeft = rxStream.ChunkPayloadLength(maxChunkSizeIn);
 					}
 
-					long remaining = reccount - offset;
-					int messageLength = (int)Math.Max(0L, Math.Min((long)chunk.MessageLength, remaining));
-					chunk.Payload = buf.Skip(offset).Take(messageLength).ToArray();
-					offset += messageLength;
+					int payloadLength = Math.Min(rxPayloadLeft, data.Length - offset);
+					RTMPChunk message = rxStream.AddPayload(data, offset, payloadLength);
+					offset += payloadLength;
+					rxPayloadLeft -= payloadLength;
 
-					if (!HandleChunk(chunk))
+					if (message != null && !HandleChunk(message))
 						return;
 				}
+				rxCarry = data.Skip(offset).ToArray();
 				if (receivedSinceAck >= WindowAcknowledgmentSize)
 				{
 					SendAck();
 				}
-				if (tcpClient.Client != null || state != ClientState.STATE_STOPPED) //we can receive messages after losing connection - if we do, don't restart
+				if (tcpClient.Client != null && state != ClientState.STATE_STOPPED) //we can receive messages after losing connection - if we do, don't restart
 					tcpClient.Client.BeginReceive(buf, 0, buf.Length, SocketFlags.None, MessageReceived, buf);
 
 			}
@@ -460,17 +492,18 @@ namespace RTMP
 		private void SendAck()
 		{
 			RTMPPackager.Logger?.Debug(this + " Acknowledging received bytes");
-			byte[] bytestosend = BitConverter.GetBytes(receivedSinceAck);
+			byte[] bytestosend = BitConverter.GetBytes(receivedTotal);
 			receivedSinceAck = 0;
 			Array.Reverse(bytestosend);
 			RTMPChunk chunk = new RTMPChunk { MessageTypeId = 0x03, Payload = bytestosend };
 			TxChunkStreams[2].Enqueue(chunk, true);
 		}
-		private void SendPingResponse()
+		private void SendPingResponse(byte[] request)
 		{
 			RTMPPackager.Logger?.Debug(this + " Responding to Ping");
-			byte[] bytestosend = BitConverter.GetBytes((short)7);
-			Array.Reverse(bytestosend);
+			byte[] bytestosend = new byte[6]; // event type 7, then the request's timestamp
+			bytestosend[1] = 7;
+			Buffer.BlockCopy(request, 2, bytestosend, 2, 4);
 			RTMPChunk chunk = new RTMPChunk { MessageTypeId = 0x04, Payload = bytestosend };
 			TxChunkStreams[2].Enqueue(chunk, true);
 		}
@@ -527,7 +560,7 @@ namespace RTMP
 				Payload = BitConverter.GetBytes(size).Reverse().ToArray()
 			};
 			TxChunkStreams[2].Enqueue(chunk, false);
-			maxChunkSizeIn = size;
+			maxChunkSizeOut = size;
 		}
 
 		private void SendFCPublish()
@@ -896,7 +929,7 @@ namespace RTMP
 
 		private void HandleUserControlMessage(byte[] payload)
 		{
-			EventType eventtype = (EventType)BitConverter.ToUInt16(payload, 0);
+			EventType eventtype = (EventType)(payload[0] << 8 | payload[1]);
 			switch (eventtype)
 			{
 				case EventType.StreamBegin:
@@ -910,7 +943,7 @@ namespace RTMP
 				case EventType.StreamIsRecorded:
 					break;
 				case EventType.PingRequest:
-					SendPingResponse();
+					SendPingResponse(payload);
 					break;
 				case EventType.PingResponse:
 					break;
@@ -962,7 +995,7 @@ namespace RTMP
 			{
 				throw new RTMPException("Invalid chunk size " + chunkSize + " received");
 			}
-			maxChunkSizeOut = chunkSize;
+			maxChunkSizeIn = chunkSize;
 		}
 
         public override string ToString()

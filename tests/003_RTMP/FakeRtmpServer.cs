@@ -12,11 +12,12 @@ namespace Tests.RTMPTests
     /// <summary>
     /// A minimal RTMP server for the publisher's protocol paths that nginx can't show: it records every message the client
     /// sends and answers connect, createStream, publish and deleteStream; Vanish drops each connection after the handshake,
-    /// AdobeAuth asks for Adobe authentication before it accepts.
+    /// AdobeAuth asks for Adobe authentication before it accepts; SmallChunks keeps the default chunk size of 128, stamps its
+    /// messages past 0xFFFFFF (extended timestamps), writes each in two pieces and pings the client after connect.
     /// </summary>
     sealed class FakeRtmpServer : IDisposable
     {
-        public enum Mode { Accept, Vanish, AdobeAuth }
+        public enum Mode { Accept, Vanish, AdobeAuth, SmallChunks }
 
         public const string User = "publisher", Password = "secret", Salt = "c2FsdA", Challenge = "Y2hhbGxlbmdl", Opaque = "b3BhcXVl";
 
@@ -70,10 +71,10 @@ namespace Tests.RTMPTests
                     {
                         var (type, payload) = reader.ReadMessage();
                         var values = new List<object>();
-                        for (int offset = 0; offset < payload.Length && type != 8 && type != 1;)
+                        for (int offset = 0; offset < payload.Length && type != 8 && type != 1 && type != 4;)
                             values.Add(AMF0Converter.DeserializeProperty(payload, ref offset));
-                        string name = type == 8 ? "audio" : type == 1 ? "setChunkSize" : values[0] as string;
-                        Received.Add((name, type == 8 ? new List<object> { payload } : values));
+                        string name = type == 8 ? "audio" : type == 1 ? "setChunkSize" : type == 4 ? "userControl" : values[0] as string;
+                        Received.Add((name, type == 8 || type == 4 ? new List<object> { payload } : values));
                         if (type == 20)
                             Answer(stream, name, (int)(double)values[1], values);
                     }
@@ -91,7 +92,8 @@ namespace Tests.RTMPTests
                 case "connect":
                     string url = (string)((MessageObject)values[2]).KeyValues["tcUrl"];
                     ConnectUrls.Add(url);
-                    Send(stream, 2, 1, new byte[] { 0, 0, 0x10, 0 });
+                    if (mode != Mode.SmallChunks)
+                        Send(stream, 2, 1, new byte[] { 0, 0, 0x10, 0 });
                     if (mode == Mode.AdobeAuth && !url.Contains("authmod=adobe"))
                         Reply(stream, new _error { TransactionID = transaction, Information = Status("error", "NetConnection.Connect.Rejected", "[ AccessManager.Reject ] : [ code=403 need auth; authmod=adobe ] : ") });
                     else if (mode == Mode.AdobeAuth && !url.Contains("response="))
@@ -100,6 +102,8 @@ namespace Tests.RTMPTests
                     else
                         Reply(stream, new _result { TransactionID = transaction, Properties = new ResultProperties { fmsVer = "FMS/3,0,1,123", capabilities = 31 },
                             Information = Status("status", "NetConnection.Connect.Success", "Connection succeeded.") });
+                    if (mode == Mode.SmallChunks)
+                        Send(stream, 2, 4, new byte[] { 0, 6, 0x12, 0x34, 0x56, 0x78 }); // ping request
                     break;
                 case "createStream":
                     Reply(stream, new _result { TransactionID = transaction, Information = 1.0 });
@@ -118,15 +122,29 @@ namespace Tests.RTMPTests
             return new ResultInformation { level = level, code = code, description = description };
         }
 
-        private static void Reply(Stream stream, Command command, uint messageStream = 0)
+        private void Reply(Stream stream, Command command, uint messageStream = 0)
         {
             Send(stream, 3, 20, command.Serialize(), messageStream);
         }
 
-        private static void Send(Stream stream, uint chunkStream, int type, byte[] payload, uint messageStream = 0)
+        private void Send(Stream stream, uint chunkStream, int type, byte[] payload, uint messageStream = 0)
         {
+            var chunk = new RTMPChunk { ChunkStream = chunkStream, MessageTypeId = type, MessageStreamId = messageStream, Payload = payload };
+            if (mode != Mode.SmallChunks)
+            {
+                lock (stream)
+                    stream.Write(chunk.GetBytes(4096));
+                return;
+            }
+            chunk.TimeStamp = 0x1000000;
+            byte[] bytes = chunk.GetBytes(128);
             lock (stream)
-                stream.Write(new RTMPChunk { ChunkStream = chunkStream, MessageTypeId = type, MessageStreamId = messageStream, Payload = payload }.GetBytes(4096));
+            {
+                stream.Write(bytes, 0, 6); // a header cut short, the rest in another receive
+                stream.Flush();
+                Thread.Sleep(50);
+                stream.Write(bytes, 6, bytes.Length - 6);
+            }
         }
 
         private static byte[] Read(Stream stream, int count)

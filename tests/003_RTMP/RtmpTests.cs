@@ -107,16 +107,37 @@ namespace Tests.RTMPTests
 
                 packager.SetMetadata("title", "First");
                 Assert.Equal("First", ((MessageObject)Next(server, "onMetaData")[1]).KeyValues["title"]);
+                string longTitle = new string('t', 6000); // more than the server's chunk size of 4096: chunked at our own 10240
+                packager.SetMetadata("title", longTitle);
+                Assert.Equal(longTitle, ((MessageObject)Next(server, "onMetaData")[1]).KeyValues["title"]);
+                packager.MarkSegmentsForPeriod(300);
+                packager.MarkSegmentsForPeriod(50); // replaces the pending mark
                 packager.SetMetadata(new Dictionary<string, string> { { "title", "Second" }, { "artist", "Band" } });
                 var update = ((MessageObject)Next(server, "onMetaData")[1]).KeyValues;
                 Assert.Equal(("Second", "Band"), (update["title"], update["artist"]));
                 Assert.Equal("Second", packager.GetMetadata("title"));
-                Assert.Equal(new[] { "title=First", "title=Second", "artist=Band" }, packager.MetadataHistory.AsEnumerable().Select(h => $"{h.Item2}={h.Item3}"));
+                Assert.Equal(new[] { "title=First", "title=" + longTitle, "title=Second", "artist=Band" }, packager.MetadataHistory.AsEnumerable().Select(h => $"{h.Item2}={h.Item3}"));
 
                 packager.Stop();
                 Next(server, "FCUnpublish");
                 Next(server, "deleteStream");
                 WaitFor(socket, RTMPSocket.ClientState.STATE_STOPPED, 2);
+                Thread.Sleep(400);
+                var txThread = (Thread)typeof(RTMPSocket).GetField("txThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(socket);
+                Assert.False(txThread.IsAlive, "the transmit thread ends once the socket stops");
+            }
+        }
+
+        [Fact]
+        public void ReadsMessagesSplitIntoChunksAndReceivesAndAnswersPings()
+        {
+            using (var server = new FakeRtmpServer(FakeRtmpServer.Mode.SmallChunks))
+            {
+                var socket = new RTMPSocket { Id = 1, Host = "127.0.0.1", Port = server.Port, PublishPath = "live", StreamName = "small" };
+                socket.Connect();
+                WaitFor(socket, RTMPSocket.ClientState.STATE_PUBLISHING);
+                Assert.Equal(new byte[] { 0, 7, 0x12, 0x34, 0x56, 0x78 }, (byte[])Next(server, "userControl")[0]);
+                socket.Disconnect();
             }
         }
 
@@ -187,6 +208,12 @@ namespace Tests.RTMPTests
             Assert.Equal(new Dictionary<string, object> { { "stereo", false }, { "rate", 48000.0 }, { "none", null } }, ((MessageObject)values[5]).KeyValues);
             Assert.Equal(new object[] { null, "a" }, values[6]);
             Assert.Equal(0x08, AMF0Converter.SerializeProperty(null, new Dictionary<string, object>())[0]); // ECMA array
+
+            offset = 0;
+            var status = new ResultInformation { level = "status", code = "NetStream.Publish.Start" };
+            Assert.Equal(status.code, ((onFCPublish)Command.Deserialize(new onFCPublish { Information = status }.Serialize(), ref offset)).InformationObj.code);
+            offset = 0;
+            Assert.Equal(status.code, ((onFCUnpublish)Command.Deserialize(new onFCUnpublish { Information = status }.Serialize(), ref offset)).InformationObj.code);
         }
 
         [Fact]
