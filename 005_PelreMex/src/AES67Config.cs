@@ -21,5 +21,6 @@ namespace PelreMex
         public int PacketTimeMs { get; set; }
         public int SampleRate { get; set; }
         public int RTSPPort { get; set; }
+        public byte PTPDomain { get; set; }
     }
 }

@@ -67,12 +67,15 @@ namespace PelreMex
 
         private void RTPTic()
         {
-            ReceiveRTP();
-            foreach (var handler in audioHandlers)
+            lock (_bufferLock) // the streams and their buffers change together
             {
-                handler.AudioCallback(receiveBuffers, sendBuffers);
+                ReceiveRTP();
+                foreach (var handler in audioHandlers)
+                {
+                    handler.AudioCallback(receiveBuffers, sendBuffers);
+                }
+                SendRTP();
             }
-            SendRTP();
         }
 
         
@@ -118,13 +121,16 @@ namespace PelreMex
 
             if (e.PropertyName == nameof(Source.DestinationAddress) || e.PropertyName == nameof(Source.DestinationPort))
             {
+                lock (_bufferLock)
+                {
 
-                var newSend = rtpSends[source.Id];
-                newSend.StopSending();
-                newSend = new RTPSend(sourceEndpoint, new[] { new IPEndPoint(source.DestinationAddress, source.DestinationPort) }) { BufferLengthMs = BufferLengthMs, PacketDurationMs = PacketTimeMs };
-                newSend.WaveFormat = new WaveFormat(source.SampleRate, source.BitsPerSample, source.Channels);
-                rtpSends[source.Id] = newSend;
-                newSend.StartSending(false);
+                    var newSend = rtpSends[source.Id];
+                    newSend.StopSending();
+                    newSend = new RTPSend(sourceEndpoint, new[] { new IPEndPoint(source.DestinationAddress, source.DestinationPort) }) { BufferLengthMs = BufferLengthMs, PacketDurationMs = PacketTimeMs };
+                    newSend.WaveFormat = new WaveFormat(source.SampleRate, source.BitsPerSample, source.Channels);
+                    rtpSends[source.Id] = newSend;
+                    newSend.StartSending(false);
+                }
             }
         }
 
@@ -134,9 +140,12 @@ namespace PelreMex
                 throw new ArgumentException("Sources must be removed from the tail");
 
             e.PropertyChanged -= Source_PropertyChanged;
-            rtpSends[e.Id].StopSending();
-            rtpSends = rtpSends.Pop();
-            sendBuffers = sendBuffers.Pop();
+            lock (_bufferLock)
+            {
+                rtpSends[e.Id].StopSending();
+                rtpSends = rtpSends.Pop();
+                sendBuffers = sendBuffers.Pop();
+            }
         }
 
         private void DestinationRepository_DestinationAdded(object sender, Destination e)
@@ -149,8 +158,11 @@ namespace PelreMex
             RTPReceive newReceive = new RTPReceive(new[] { new IPEndPoint(e.DestinationAddress, e.DestinationPort) }) { BufferLengthMs = e.BufferSize, PacketDurationMs = PacketTimeMs };
             newReceive.WaveFormat = new WaveFormat(e.SampleRate, e.BitsPerSample, e.Channels);
 
-            receiveBuffers = receiveBuffers.Push(new byte[(int)newReceive.PacketDurationMs * newReceive.WaveFormat.AverageBytesPerSecond / 1000]);
-            rtpReceives = rtpReceives.Push(newReceive);
+            lock (_bufferLock)
+            {
+                receiveBuffers = receiveBuffers.Push(new byte[(int)newReceive.PacketDurationMs * newReceive.WaveFormat.AverageBytesPerSecond / 1000]);
+                rtpReceives = rtpReceives.Push(newReceive);
+            }
             newReceive.StartReceiving(false);
         }
 
@@ -160,28 +172,44 @@ namespace PelreMex
 
             if (e.PropertyName == nameof(Destination.DestinationAddress) || e.PropertyName == nameof(Destination.DestinationPort))
             {
+                lock (_bufferLock)
+                {
 
-                var newReceive = rtpReceives[destination.Id];
-                newReceive.StopReceiving();
-                newReceive = new RTPReceive(new[] { new IPEndPoint(destination.DestinationAddress, destination.DestinationPort) }) { BufferLengthMs = BufferLengthMs, PacketDurationMs = PacketTimeMs };
-                newReceive.WaveFormat = new WaveFormat(destination.SampleRate, destination.BitsPerSample, destination.Channels);
-                rtpReceives[destination.Id] = newReceive;
-                newReceive.StartReceiving(false);
+                    var newReceive = rtpReceives[destination.Id];
+                    newReceive.StopReceiving();
+                    newReceive = new RTPReceive(new[] { new IPEndPoint(destination.DestinationAddress, destination.DestinationPort) }) { BufferLengthMs = destination.BufferSize, PacketDurationMs = PacketTimeMs };
+                    newReceive.WaveFormat = new WaveFormat(destination.SampleRate, destination.BitsPerSample, destination.Channels);
+                    rtpReceives[destination.Id] = newReceive;
+                    newReceive.StartReceiving(false);
+                }
             }
         }
 
         private void DestinationRepository_DestinationRemoved(object sender, Destination e)
         {
+            if (e.Id != (rtpReceives.Length - 1))
+                throw new ArgumentException("Destinations must be removed from the tail");
+
             e.PropertyChanged -= Destination_propertyChanged;
-            var linkedReceive = rtpReceives[e.Id];
-            receiveBuffers = receiveBuffers.Pop();
-            linkedReceive.StopReceiving();
-            rtpReceives = rtpReceives.Pop();
+            lock (_bufferLock)
+            {
+                var linkedReceive = rtpReceives[e.Id];
+                receiveBuffers = receiveBuffers.Pop();
+                linkedReceive.StopReceiving();
+                rtpReceives = rtpReceives.Pop();
+            }
         }
 
 
         public Task StopAsync(CancellationToken cancellationToken)
         {
+            timer.Dispose();
+            networkClock.Stop();
+            sourceRepository.SourceAdded -= SourceRepository_SourceAdded;
+            sourceRepository.SourceRemoved -= SourceRepository_SourceRemoved;
+            destinationRepository.DestinationAdded -= DestinationRepository_DestinationAdded;
+            destinationRepository.DestinationRemoved -= DestinationRepository_DestinationRemoved;
+
             foreach (var receive in rtpReceives)
             {
                 receive.StopReceiving();
@@ -190,6 +218,14 @@ namespace PelreMex
             {
                 send.StopSending();
             }
+            foreach (var source in sourceRepository.Sources)
+                source.PropertyChanged -= Source_PropertyChanged;
+            foreach (var destination in destinationRepository.Destinations)
+                destination.PropertyChanged -= Destination_propertyChanged;
+            rtpSends = new RTPSend[0]; // StartAsync adds them all again
+            rtpReceives = new RTPReceive[0];
+            receiveBuffers = new byte[0][];
+            sendBuffers = new byte[0][];
 
             return Task.CompletedTask;
         }

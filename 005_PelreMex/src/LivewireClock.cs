@@ -44,6 +44,7 @@ namespace PelreMex
         {
             _timer = timer;
             _config = config;
+            _ptpConfig = new TPTPConfig { Domain = config.PTPDomain };
         }
 
         /// <summary>

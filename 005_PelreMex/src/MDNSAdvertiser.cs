@@ -66,7 +66,7 @@ namespace PelreMex
                 QR = false
             };
 
-            var fullServiceName = $"{serviceName}.{serviceType}.local";
+            var fullServiceName = $"{serviceName}@{_config.SystemName}.{serviceType}.local";
 
             var srv = new SRVRecord
             {

@@ -83,13 +83,16 @@ namespace Tests.PelreMexTests
         public void ServicePassesAudioFromDestinationToSource()
         {
             using (var output = new UdpClient(new IPEndPoint(IPAddress.Loopback, 16008)))
-            using (IHost host = PelreMex.Program.CreateHost(new[] { "--Destinations:0:DestinationPort=16006", "--Sources:0:DestinationPort=16008" }))
+            using (IHost host = PelreMex.Program.CreateHost(new[] { "--Destinations:0:DestinationPort=16006", "--Sources:0:DestinationPort=16008", "--Destinations:0:BufferSize=20" }))
             {
                 host.StartAsync().Wait();
                 Assert.InRange(PassThrough(16006, output), 285, 300);
 
                 host.Services.GetRequiredService<DestinationRepository>().Destinations[0].DestinationPort = 16010;
                 Assert.InRange(PassThrough(16010, output), 285, 300);
+                var service = host.Services.GetServices<IHostedService>().Single(s => s.GetType().Name == "AES67Service");
+                var receives = (RTP.RTPReceive[])service.GetType().GetField("rtpReceives", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(service);
+                Assert.Equal(20, receives[0].BufferLengthMs); // the new receiver keeps the destination's buffer size
 
                 host.StopAsync().Wait();
                 Assert.True(CanBind(16010), "destination socket closed");
@@ -155,10 +158,10 @@ namespace Tests.PelreMexTests
         public void ClockFollowsThePtpMasterAndDropsItWhenSilent()
         {
             var timer = new TicTimer();
-            var clock = new PelreMex.LivewireClock(timer, new AES67Config { SystemAddress = IPAddress.Loopback });
+            var clock = new PelreMex.LivewireClock(timer, new AES67Config { SystemAddress = IPAddress.Loopback, PTPDomain = 5 });
             INetworkClock network = clock;
             clock.Start(timer);
-            using (var master = new Master(IPAddress.Loopback) { Offset = TimeSpan.FromHours(1) })
+            using (var master = new Master(IPAddress.Loopback) { Offset = TimeSpan.FromHours(1), Domain = 5 })
             {
                 Assert.Null(network.MasterClock());
                 master.Announce();

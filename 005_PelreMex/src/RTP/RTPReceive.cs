@@ -45,6 +45,7 @@ namespace RTP
             {
                 var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                sockets.Add(socket); // StopReceiving closes it, also when it fails to bind
                 if (RTPSend.IsMulticast(endpoint.Address))
                 {
                     socket.Bind(new IPEndPoint(IPAddress.Any, endpoint.Port));
@@ -67,7 +68,6 @@ namespace RTP
                 {
                     socket.Bind(endpoint);
                 }
-                sockets.Add(socket);
                 socket.ReceiveOnThread(65536, "RTPReceive", Add);
             }
         }
