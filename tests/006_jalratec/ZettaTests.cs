@@ -62,6 +62,12 @@ namespace Tests.JalratecTests
                 Assert.Contains(ConnectionStatus.Offline, statuses);
                 Assert.True(lua.Logged("ScheduleRetry - Retrying Connect in 10"));
                 zetta.Enabled = false;
+
+                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, zetta.Port);
+                listener.Start();
+                System.Threading.Thread.Sleep(11000); // past the retry
+                Assert.False(listener.Pending(), "a disabled channel does not reconnect");
+                listener.Stop();
             }
         }
     }

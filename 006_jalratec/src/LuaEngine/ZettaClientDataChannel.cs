@@ -151,6 +151,8 @@ namespace LuaEngine
                     _enabled = value;
                     if (value == false){
                         StopHealthCheckTimer();
+                        reconnectTimer?.Dispose(); // no pending retry reconnects a disabled channel
+                        reconnectTimer = null;
                         Disconnect();
                         MaintainConnection = false;
                         isRetryScheduled = false;           
@@ -216,11 +218,11 @@ namespace LuaEngine
                 reconnectTimer.Dispose();
                 reconnectTimer = null;
             }
-            if (tcpClient == null)
+            if (tcpClient == null || StatusClient == null)
             {
-                tcpClient = new System.ServiceModel.NetTcpBinding();
+                tcpClient = tcpClient ?? new System.ServiceModel.NetTcpBinding();
                 uri = new Uri("net.tcp://"+IPAddress.ToString() +":"+ Port.ToString()+"/StatusFeed/TCP");
-                binding = new System.ServiceModel.NetTcpBinding();
+                binding = tcpClient; // the binding given to the constructor, else a default one
                 binding.ReliableSession.InactivityTimeout = TimeSpan.FromMinutes(1);
                 CallbackHandler callback = new CallbackHandler();
 
@@ -550,6 +552,11 @@ namespace LuaEngine
                 
                 IsConnected = false;
                 ConnectionEnded?.Invoke(this, EventArgs.Empty);
+            }
+            else
+            {
+                StatusClient?.Abort(); // a fault or close left them open
+                ManualClient?.Abort();
             }
             IsConnected = false;
         }
