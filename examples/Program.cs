@@ -202,8 +202,15 @@ namespace Examples
                 while (reader.Position < reader.Length)
                     packager.EncodeBytes(segmentBytes);
             }
-            Thread.Sleep(500); // the file output writes asynchronously
+            // the file output writes asynchronously: wait until the files have stopped growing
+            for (long size = -1; size != DirectorySize(outDir); Thread.Sleep(500))
+                size = DirectorySize(outDir);
             Console.WriteLine($"wrote {outDir}/example.m3u8");
+        }
+
+        private static long DirectorySize(string directory)
+        {
+            return new DirectoryInfo(directory).GetFiles().Sum(file => file.Length);
         }
 
         private static void WriteFrames(IAudioEncoder encoder, Stream output)

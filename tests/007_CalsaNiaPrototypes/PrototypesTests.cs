@@ -72,5 +72,17 @@ namespace Tests.CalsaNiaPrototypesTests
             Assert.Throws<ArgumentException>(() => CodecProfileLookup.GetMinMaxBitrates(CodecProfile.AACHEv2, 8000));
             Assert.Contains(128000, CodecProfileLookup.GetMinMaxBitrates(CodecProfile.MP3, 44100));
         }
+
+        [Fact]
+        public void EveryMp3RateHasBitratesTheEncoderTakes()
+        {
+            foreach (int rate in CodecProfileLookup.GetSupportedSampleRates(CodecProfile.MP3))
+                foreach (int bitrate in CodecProfileLookup.GetMinMaxBitrates(CodecProfile.MP3, rate))
+                {
+                    var encoder = new LameDLLWrap.Mp3Encoder(bitrate, false);
+                    encoder.Init(new NAudio.Wave.BufferedWaveProvider(new NAudio.Wave.WaveFormat(rate, 16, 2)));
+                    encoder.Dispose();
+                }
+        }
     }
 }

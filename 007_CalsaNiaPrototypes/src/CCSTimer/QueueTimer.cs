@@ -43,7 +43,11 @@ namespace CCSTimer
         {
             cancellation?.Cancel();
             if (thread != null && thread != Thread.CurrentThread)
+            {
                 thread.Join();
+                cancellation.Dispose();
+                cancellation = null;
+            }
             thread = null;
         }
     }

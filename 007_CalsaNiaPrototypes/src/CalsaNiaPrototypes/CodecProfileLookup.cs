@@ -128,6 +128,15 @@ namespace CalsaNiaPrototypes
         break;
       case CodecProfile.MP3:
         switch (sampleRate) {
+        case 8000:
+        case 11025:
+        case 12000:
+          return new int[] { 8000, 16000, 24000, 32000, 64000 };
+        case 16000:
+        case 22050:
+        case 24000:
+          return new int[] { 8000, 16000, 24000, 32000, 64000, 96000, 128000, 160000 };
+        case 32000:
         case 44100:
           return new int[] { 32000, 64000, 96000, 128000, 160000, 192000, 256000, 320000 };
         case 48000:
