@@ -6,7 +6,7 @@ function onstart()
   Log("example started")
 end
 
--- DataReceivedUtf8: (channel info, channel id, text); an event timer calls (channel id, nil)
+-- DataReceivedUtf8: (channel info, channel id, text), a timer tick with empty text; scripts bound to the timer itself get (channel id, nil)
 function ondata(info, channel, text)
   if text == nil then
     Log("timer tick from channel " .. tostring(info))
