@@ -18,6 +18,15 @@ using Xunit;
 
 namespace Tests.PelreMexTests
 {
+    /// <summary>
+    /// The pass-through test paces real-time RTP: it runs alone, not beside the other test classes
+    /// </summary>
+    [CollectionDefinition("PelreMex", DisableParallelization = true)]
+    public class PelreMexCollection
+    {
+    }
+
+    [Collection("PelreMex")]
     public class PelreMexTests
     {
         private static byte[] Rtp(ushort sequence, uint timestamp, byte[] payload)

@@ -21,6 +21,7 @@ namespace LuaEngine
 		private static int concurrentDictionaryWaitMs = 15;
 		public static ILog Logger { get; set; }
 		private readonly Lua state;
+		private bool disposed; // set with the state's lock held: no callback runs Lua once the state is gone
 		public event EventHandler<LiveLogEventArgs> DataReceivedLogEvent;
 		public event EventHandler<EmailEventArgs> EmailEvent;
 		public event EventHandler<Object> LuaDebugMessage;
@@ -126,7 +127,11 @@ namespace LuaEngine
 			{
 				timer?.Dispose();
 			}
-			state?.Dispose();
+			lock (state)
+			{
+				disposed = true;
+				state.Dispose();
+			}
 		}
 
 		public List<PersistantVariable> GetAllCurrentVariables()
@@ -296,6 +301,8 @@ namespace LuaEngine
 		{
 			lock (state)
 			{
+				if (disposed)
+					return;
 				DataReceivedLogEvent?.Invoke(sender, new LiveLogEventArgs()
 				{
 					DataReceivedString = Encoding.UTF8.GetString(e.Data, 0, e.Length),
@@ -635,7 +642,7 @@ namespace LuaEngine
 			Logger?.Info($"[LuaEngine] - Setting MetaTable with delay {delay}ms {JsonConvert.SerializeObject(table)} with id {identifier}");
 			identifier = identifier ?? Guid.NewGuid().ToString();
 
-			Timer timer = new Timer(_ => { lock (state) { SetMetadataTable(Id, table, identifier); } }, null, Timeout.Infinite, Timeout.Infinite);
+			Timer timer = new Timer(_ => { lock (state) { if (!disposed) SetMetadataTable(Id, table, identifier); } }, null, Timeout.Infinite, Timeout.Infinite);
 
 			if (activeTimers.TryGetValue(identifier, out var existingTimer))
 			{
