@@ -124,13 +124,7 @@ namespace RTMP
             offset += headerLength;
 
             if (timestamp == ExtendedTimestamp)
-            {
-                if (count - offset < 4)
-                    throw new RTMPException("Chunk header truncated");
-                timestamp = ReadBigEndian(data, offset, 4);
-                offset += 4;
-                chunk.Extended = true;
-            }
+                timestamp = chunk.ReadExtendedTimestamp(data, ref offset, count);
             if (chunk.MessageHeader.Format == RTMPChunkType0.TYPE_0_FULL)
                 chunk.TimeStamp = timestamp;
             else
@@ -139,14 +133,17 @@ namespace RTMP
         }
 
         /// <summary>
-        /// Reads past the extended timestamp a fmt 3 chunk repeats when its stream's last header had one
+        /// Reads the 4-byte extended timestamp that follows a header whose timestamp field is 0xFFFFFF, and that a fmt 3
+        /// chunk repeats when its stream's last header had one
         /// </summary>
-        public void ReadExtendedTimestamp(byte[] data, ref int offset, int count)
+        public uint ReadExtendedTimestamp(byte[] data, ref int offset, int count)
         {
             if (count - offset < 4)
                 throw new RTMPException("Chunk header truncated");
+            uint timestamp = ReadBigEndian(data, offset, 4);
             offset += 4;
             Extended = true;
+            return timestamp;
         }
 
         private byte[] BasicHeader(RTMPChunkType0 format)

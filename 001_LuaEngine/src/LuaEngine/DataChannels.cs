@@ -703,10 +703,7 @@ namespace LuaEngine
 
         public event EventHandler<ConnectedClientChangedEventArgs> ConnectedClientChanged;
 
-        public IPEndPoint[] ConnectedClients
-        {
-            get { lock (clients) return clients.Select(client => client.RemoteEndpoint).ToArray(); }
-        }
+        public IPEndPoint[] ConnectedClients => ClientsSnapshot().Select(client => client.RemoteEndpoint).ToArray();
 
         public bool IsConnected { get; private set; } = false;
 
