@@ -127,7 +127,7 @@ namespace Examples
 
             var engine = new Engine();
             engine.LuaDebugMessage += (s, message) => Console.WriteLine($"Log: {message}");
-            engine.EmailEvent += (s, e) => Console.WriteLine($"Email to {e.ToAddess}: {e.Subject} - {e.MessageBody}");
+            engine.EmailEvent += (s, e) => Console.WriteLine($"Email to {e.ToAddress}: {e.Subject} - {e.MessageBody}");
             engine.DataReceivedLogEvent += (s, e) => Console.WriteLine($"Live log: {e.DataChannelName} from {e.Source}: {e.DataReceivedString}");
 
             string script = File.ReadAllText(scriptFile);

@@ -131,7 +131,7 @@ namespace Tests.LuaEngineTests
             Assert.Equal("started", lua.Next("started"));
             Assert.True(lua.Engine.RunScript("hello", "studio"));
             Assert.Equal("hello studio", lua.Next("hello"));
-            Assert.Equal(("Subject", "Body", "ops@example.com"), (emails[0].Subject, emails[0].MessageBody, emails[0].ToAddess));
+            Assert.Equal(("Subject", "Body", "ops@example.com"), (emails[0].Subject, emails[0].MessageBody, emails[0].ToAddress));
 
             Assert.Throws<ArgumentException>(() => lua.Engine.AddScript(new ScriptState { Id = hello.Id, FunctionName = "other", Script = "" }));
             Assert.Throws<ArgumentException>(() => lua.Add("hello", "function hello() end"));

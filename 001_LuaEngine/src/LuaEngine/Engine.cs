@@ -807,7 +807,7 @@ namespace LuaEngine
 			{
 				Subject = Subject,
 				MessageBody = MessageBody,
-				ToAddess = ToAddress
+				ToAddress = ToAddress
 			});
 		}
 

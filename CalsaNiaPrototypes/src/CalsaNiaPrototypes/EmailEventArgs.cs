@@ -4,6 +4,6 @@ namespace CalsaNiaPrototypes
   {
     public string Subject { get; set; }
     public string MessageBody { get; set; }
-    public string ToAddess { get; set; }
+    public string ToAddress { get; set; }
   }
 }
