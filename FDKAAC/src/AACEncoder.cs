@@ -109,9 +109,9 @@ namespace FDKAAC
         }
         public byte[] EncodeTime(TimeSpan time, ref int encodedSize)
         {
-            int sampleCount = (int)(time.TotalSeconds * SourceStream.WaveFormat.AverageBytesPerSecond);
+            int byteCount = (int)(time.TotalSeconds * SourceStream.WaveFormat.AverageBytesPerSecond);
             int unusedConsumed = 0;
-            return EncodeBytes(sampleCount, ref encodedSize, ref unusedConsumed, false);
+            return EncodeBytes(byteCount, ref encodedSize, ref unusedConsumed, false);
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace FDKAAC
         /// <param name="encodedSize">The size in bytes of the encoded data</param>
         public byte[] EncodeSamples(int SampleCount, ref int encodedSize)
         {
-            int ByteCount = SourceStream.WaveFormat.BitsPerSample / 8 * SourceStream.WaveFormat.Channels * (int)SampleCount;
+            int ByteCount = SourceStream.WaveFormat.BitsPerSample / 8 * SourceStream.WaveFormat.Channels * SampleCount;
 
             int unusedConsumed = 0;
 
@@ -136,8 +136,6 @@ namespace FDKAAC
         /// <param name="bytesConsumed">The number of bytes consumed</param>
         public byte[] EncodeBytes(int ByteCount, ref int encodedSize, ref int bytesConsumed, bool primeSegment = false)
         {
-            int priming = 0;
-            ByteCount += priming;
             int consumed = 0;
 
             encodedSize = 0;
@@ -145,8 +143,8 @@ namespace FDKAAC
             // Read the data from spares and source
 
             _frameInputBuffer = BufferHelpers.Ensure(_frameInputBuffer, ByteCount + spareAudio.Count);
-            int read = spareAudio.Read(_frameInputBuffer, priming, spareAudio.Count);
-            int sourceRead = SourceStream.Read(_frameInputBuffer, read + priming, _frameInputBuffer.Length - read - priming);
+            int read = spareAudio.Read(_frameInputBuffer, 0, spareAudio.Count);
+            int sourceRead = SourceStream.Read(_frameInputBuffer, read, _frameInputBuffer.Length - read);
             ByteCount = sourceRead + read;
 
             // Ensure there is enough space in the buffer for the output.
@@ -173,8 +171,6 @@ namespace FDKAAC
         public byte[] EncodeFrame(ref int encodedSize, ref int bytesConsumed, bool primeSegment = false)
         {
 
-            int priming = 0;
-
             encodedSize = 0;
 
             if (encoder.FrameSize < 0)
@@ -184,8 +180,8 @@ namespace FDKAAC
                 _frameInputBuffer = BufferHelpers.Ensure(_frameInputBuffer, FrameSize);
             }
             // Read the data from spares and source
-            int read = spareAudio.Read(_frameInputBuffer, priming, spareAudio.Count);
-            int sourceRead = SourceStream.Read(_frameInputBuffer, read, FrameSize - priming - read);
+            int read = spareAudio.Read(_frameInputBuffer, 0, spareAudio.Count);
+            int sourceRead = SourceStream.Read(_frameInputBuffer, read, FrameSize - read);
 
             if (sourceRead + read < FrameSize)
             {

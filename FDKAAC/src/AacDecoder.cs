@@ -35,7 +35,7 @@ namespace FDKAAC
 
         public void StreamSourceChange()
         {
-            Decoder.Reintialise();
+            Decoder.Reinitialise();
         }
 
         public void Decode(byte[] buffer, int offset, int count)

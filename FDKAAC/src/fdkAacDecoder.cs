@@ -114,22 +114,22 @@ namespace FDKAAC
         private static extern Error aacDecoder_AncDataGet(IntPtr hDecoder, int index, ref IntPtr bufferPointer, ref int size);
 
         [DllImport(@"libfdk-aac-2.dll")]
-        private static extern void aacDecoder_Close(IntPtr hEncoder);
+        private static extern void aacDecoder_Close(IntPtr hDecoder);
 
         [DllImport(@"libfdk-aac-2.dll")]
-        private static extern Error aacDecoder_Fill(IntPtr hEncoder, ref IntPtr inputbuffer, ref int inputBufferSize, ref int bytesleftOver);
+        private static extern Error aacDecoder_Fill(IntPtr hDecoder, ref IntPtr inputbuffer, ref int inputBufferSize, ref int bytesleftOver);
 
         [DllImport(@"libfdk-aac-2.dll")]
-        private static extern Error aacDecoder_DecodeFrame(IntPtr hEncoder, IntPtr outputBuffer, int outBufferSize, int Flags);
+        private static extern Error aacDecoder_DecodeFrame(IntPtr hDecoder, IntPtr outputBuffer, int outBufferSize, int Flags);
 
         [DllImport(@"libfdk-aac-2.dll")]
-        private static extern IntPtr aacDecoder_GetStreamInfo(IntPtr hEncoder);
+        private static extern IntPtr aacDecoder_GetStreamInfo(IntPtr hDecoder);
 
         [DllImport(@"libfdk-aac-2.dll")]
-        private static extern Error aacDecoder_SetParam(IntPtr hEncoder, AACDEC_PARAM param, uint value);
+        private static extern Error aacDecoder_SetParam(IntPtr hDecoder, AACDEC_PARAM param, uint value);
 
         [DllImport(@"libfdk-aac-2.dll")]
-        private static extern Error aacDecoder_GetParam(IntPtr hEncoder, AACDEC_PARAM param);
+        private static extern Error aacDecoder_GetParam(IntPtr hDecoder, AACDEC_PARAM param);
 
         [DllImport(@"libfdk-aac-2.dll")]
         private static extern Error aacEncInfo(IntPtr hEncoder, ref CStreamInfo.CStreamInfoStruct pInfo);
@@ -179,7 +179,7 @@ namespace FDKAAC
         /// <summary>
         /// Requests reinitalisation of the decoder - this should be called on a configuration change
         /// </summary>
-        public void Reintialise()
+        public void Reinitialise()
         {
             requiresInitialisation = true;
         }
@@ -187,7 +187,7 @@ namespace FDKAAC
         private int fill(byte[] data, int offset, int count)
         {
             int bytes_valid = count;
-            var inBuffer = Marshal.AllocHGlobal(0 + count);
+            var inBuffer = Marshal.AllocHGlobal(count);
             Marshal.Copy(data, offset, inBuffer, count);
             var retVal = aacDecoder_Fill(handle, ref inBuffer, ref count, ref bytes_valid);
             Marshal.FreeHGlobal(inBuffer);
@@ -199,10 +199,10 @@ namespace FDKAAC
         private Error decode_frame(Int16[] decodedBuffer, int bufferLength, DEC_FLAGS flags)
         {
             var outBuffer = Marshal.AllocHGlobal(2 * bufferLength);
-            Error validFrames = aacDecoder_DecodeFrame(handle, outBuffer, bufferLength, (int)flags);
+            Error retVal = aacDecoder_DecodeFrame(handle, outBuffer, bufferLength, (int)flags);
             Marshal.Copy(outBuffer, decodedBuffer, 0, bufferLength);
             Marshal.FreeHGlobal(outBuffer);
-            return validFrames;
+            return retVal;
         }
 
         /// <summary>
@@ -230,9 +230,9 @@ namespace FDKAAC
             if (!requiresInitialisation)
                 decodedFrame = new Int16[DecodedFrameLength(MaxDecodedFrameSize)];
 
-            Error validFrames = Error.AAC_DEC_OK;
+            Error retVal = Error.AAC_DEC_OK;
             int audioReceived = 0;
-            while (IsOutputValid(validFrames))
+            while (IsOutputValid(retVal))
             {
                 // Decode a frame to a temporary buffer and ensure the buffer is 
                 // the right size for the current stream.
@@ -240,8 +240,8 @@ namespace FDKAAC
                 if (requiresInitialisation)
                 {
                     decodedFrame = new Int16[MaxDecodedFrameSize];
-                    validFrames = decode_frame(decodedFrame, decodedFrame.Length, 0);
-                    if (!IsOutputValid(validFrames))
+                    retVal = decode_frame(decodedFrame, decodedFrame.Length, 0);
+                    if (!IsOutputValid(retVal))
                         break; // no whole frame yet: initialise on the next one
                     streamInfohandle = aacDecoder_GetStreamInfo(handle);
                     CStreamInfoObj = new CStreamInfo(streamInfohandle);
@@ -258,8 +258,8 @@ namespace FDKAAC
                 }
                 else
                 {
-                    validFrames = decode_frame(decodedFrame, decodedFrame.Length, 0);
-                    if (IsOutputValid(validFrames))
+                    retVal = decode_frame(decodedFrame, decodedFrame.Length, 0);
+                    if (IsOutputValid(retVal))
                     {
                         // Get a buffer containing the current decoder frame
                         byte[] temp = new byte[decodedFrame.Length * 2];
@@ -273,14 +273,14 @@ namespace FDKAAC
             }
 
             // Query the ancillary data from the decoder for this frame.
-            validFrames = Error.AAC_DEC_OK;
+            retVal = Error.AAC_DEC_OK;
             IntPtr ancBuffer = Marshal.AllocHGlobal(IntPtr.Size);
             IntPtr ancData = ancBuffer; // aacDecoder_AncDataGet points it into the decoder's own buffer
             int sizeRead = 0;
             for (int a = 0; a < 8; a++)
             {
                 int thisSize = 0;
-                validFrames = aacDecoder_AncDataGet(handle, a, ref ancData, ref thisSize);
+                retVal = aacDecoder_AncDataGet(handle, a, ref ancData, ref thisSize);
                 sizeRead += thisSize;
                 if (thisSize > 0)
                 {
@@ -400,7 +400,7 @@ namespace FDKAAC
         private int DecodedFrameLength(int maxLength)
         {
             long samples = (long)CStreamInfoObj.numChannels * CStreamInfoObj.frameSize;
-            return (int)Math.Max(0L, Math.Min(samples, (long)maxLength));
+            return (int)Math.Max(0L, Math.Min(samples, maxLength));
         }
 
         private bool IsDecodeError(Error error)

@@ -167,7 +167,7 @@ namespace FDKAAC
                 }
 
                 // Return the struct
-                BufferDescriptionStruct inBufferDescription = new BufferDescriptionStruct
+                return new BufferDescriptionStruct
                 {
                     BufferCount = BufferCount,
                     BufferIdentifiers = identifiersHandle,
@@ -175,8 +175,6 @@ namespace FDKAAC
                     BufferElements = bufferElementsHandle,
                     Buffers = bufferHandlesHandle
                 };
-
-                return inBufferDescription;
             }
 
             public void UpdateFromBufferDescription()
