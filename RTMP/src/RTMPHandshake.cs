@@ -153,7 +153,7 @@ namespace RTMP
 							goto case RTMPStateEnum.AckSent; //fall through to save waiting for a second receive
 
 						case RTMPStateEnum.AckSent:
-							if ((buf.Length - offset) >= (1536))
+							if ((buf.Length - offset) >= handshake1Length)
 							{
 								ReceiveS2(buf, reccount, ref offset);
 								if (!disposedValue)

@@ -35,7 +35,7 @@ namespace RTMP
 
         #region Configuration
         [JsonConverter(typeof(StringEnumConverter))]
-        CodecProfile profile = (CodecProfile)(-1);
+        CodecProfile profile = CodecProfile.undefined;
         public CodecProfile Profile { get => profile; set { if (profile != value) { profile = value; ConfigureEncoder(); } } }  //can't be protected, used by the AACConverter..
 
         int bitrate = (-1);
@@ -49,8 +49,6 @@ namespace RTMP
         public bool Enabled { get; private set; }        
         #endregion
 
-        private long start;
-        private long last;
         public long ReadCount;
 
         //audio properties
@@ -155,7 +153,7 @@ namespace RTMP
         /// </summary>
         public void ConfigureEncoder()
         {
-            if ((int)Profile == -1 || bitrate < 1) return;
+            if (Profile == CodecProfile.undefined || bitrate < 1) return;
 
             var wasPlaying = Enabled;
             Enabled = false;//prevent recursion into configure
@@ -199,7 +197,7 @@ namespace RTMP
             
             codecMetaData = new Dictionary<string, object>();
             codecMetaData.Add("duration", 0);
-            codecMetaData.Add("audiocodecid", (int)Profile < 3 ? 10 : 2); //AAC
+            codecMetaData.Add("audiocodecid", Profile < CodecProfile.MP3 ? 10 : 2); //AAC
             codecMetaData.Add("audiodatarate", Encoder.BitRate/1000);
             codecMetaData.Add("audiosamplerate", sourceStream.WaveFormat.SampleRate);
             codecMetaData.Add("audiosamplesize", sourceStream.WaveFormat.BitsPerSample);

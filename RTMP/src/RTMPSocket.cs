@@ -143,7 +143,7 @@ namespace RTMP
 		{
 			byte audioCtrlByte = 0x00;
 
-			if ((int)profile < 3)
+			if (profile < CodecProfile.MP3)
 			{
 				audioCtrlByte = 0xA0; // AAC
 			}
@@ -495,16 +495,16 @@ namespace RTMP
 			byte[] bytestosend = BitConverter.GetBytes(receivedTotal);
 			receivedSinceAck = 0;
 			Array.Reverse(bytestosend);
-			RTMPChunk chunk = new RTMPChunk { MessageTypeId = 0x03, Payload = bytestosend };
+			RTMPChunk chunk = new RTMPChunk { MessageTypeId = (int)MessageType.MT_ACKNOWLEDGEMENT, Payload = bytestosend };
 			TxChunkStreams[2].Enqueue(chunk, true);
 		}
 		private void SendPingResponse(byte[] request)
 		{
 			RTMPPackager.Logger?.Debug(this + " Responding to Ping");
 			byte[] bytestosend = new byte[6]; // event type 7, then the request's timestamp
-			bytestosend[1] = 7;
+			bytestosend[1] = (byte)EventType.PingResponse;
 			Buffer.BlockCopy(request, 2, bytestosend, 2, 4);
-			RTMPChunk chunk = new RTMPChunk { MessageTypeId = 0x04, Payload = bytestosend };
+			RTMPChunk chunk = new RTMPChunk { MessageTypeId = (int)MessageType.MT_USER_CONTROL, Payload = bytestosend };
 			TxChunkStreams[2].Enqueue(chunk, true);
 		}
 
@@ -552,11 +552,11 @@ namespace RTMP
 			SendCommand(command, false);
 		}
 
-		private void SetChunkSizeIn(int size)
+		private void SetChunkSizeOut(int size)
 		{
 			RTMPChunk chunk = new RTMPChunk()
 			{
-				MessageTypeId = 0x01,
+				MessageTypeId = (int)MessageType.MT_SET_CHUNK_SIZE,
 				Payload = BitConverter.GetBytes(size).Reverse().ToArray()
 			};
 			TxChunkStreams[2].Enqueue(chunk, false);
@@ -575,20 +575,20 @@ namespace RTMP
 
 		private void SendPublish()
 		{
-			Command connectCommand = new publish()
+			Command publishCommand = new publish()
 			{
 				PlayPath = StreamName,
 				TransactionID = 0
 			};
-			RTMPChunk connectChunk = new RTMPChunk
+			RTMPChunk publishChunk = new RTMPChunk
 			{
-				MessageStreamId = (uint)streamId,
+				MessageStreamId = streamId,
 				MessageTypeId = (int)MessageType.MT_INV_COMMAND,
-				Payload = connectCommand.Serialize()
+				Payload = publishCommand.Serialize()
 			};
-			sentCommands[connectCommand.TransactionID] = connectCommand;
+			sentCommands[publishCommand.TransactionID] = publishCommand;
 
-			TxChunkStreams[4].Enqueue(connectChunk, true);
+			TxChunkStreams[4].Enqueue(publishChunk, true);
 		}
 
 
@@ -621,8 +621,8 @@ namespace RTMP
 
 					outputChunk = new RTMPChunk()
 					{
-						MessageStreamId = (uint)streamId,
-						TimeStamp = (uint)timestamp,
+						MessageStreamId = streamId,
+						TimeStamp = timestamp,
 						MessageTypeId = (int)MessageType.MT_AUDIO,
 						Payload = outputBuffer
 					};
@@ -640,8 +640,8 @@ namespace RTMP
 
 				outputChunk = new RTMPChunk()
 				{
-					MessageStreamId = (uint)streamId,
-					TimeStamp = (uint)timestamp,
+					MessageStreamId = streamId,
+					TimeStamp = timestamp,
 					MessageTypeId = (int)MessageType.MT_AUDIO,
 					Payload = outputBuffer
 				};
@@ -673,8 +673,8 @@ namespace RTMP
 
 				RTMPChunk metachunk = new RTMPChunk()
 				{
-					MessageStreamId = (uint)streamId,
-					MessageTypeId = 0x12,
+					MessageStreamId = streamId,
+					MessageTypeId = (int)MessageType.MT_DATA,
 					Payload = metaframe.Serialize()
 				};
 
@@ -823,7 +823,7 @@ namespace RTMP
 					switch (State)
 					{
 						case ClientState.STATE_HANDSHAKED:
-							SetChunkSizeIn(1024 * 10);
+							SetChunkSizeOut(1024 * 10);
 							SendReleaseStream();
 							SendFCPublish();
 							SendCreateStream();
@@ -888,36 +888,36 @@ namespace RTMP
 
 			switch (chunk.MessageTypeId)
 			{
-				case 0x01:
+				case (int)MessageType.MT_SET_CHUNK_SIZE:
 					//set chunk size
 					payload = new byte[4];
 					Buffer.BlockCopy(chunk.Payload, 0, payload, 0, 4);
 					Array.Reverse(payload);
 					SetChunkSize((int)BitConverter.ToUInt32(payload, 0));
 					break;
-				case 0x02:
+				case (int)MessageType.MT_ABORT:
 					//abort message
 					break;
-				case 0x03:
+				case (int)MessageType.MT_ACKNOWLEDGEMENT:
 					//acknowledgement
 					payload = new byte[4];
 					Buffer.BlockCopy(chunk.Payload, 0, payload, 0, 4);
 					Array.Reverse(payload);
 					Acknowledged(BitConverter.ToUInt32(payload, 0));
 					break;
-				case 0x04:
+				case (int)MessageType.MT_USER_CONTROL:
 					//user control message
 					HandleUserControlMessage(chunk.Payload);
 
 					break;
-				case 0x05:
+				case (int)MessageType.MT_WINDOW_ACK_SIZE:
 					//window acknowledgement size
 					payload = new byte[4];
 					Buffer.BlockCopy(chunk.Payload, 0, payload, 0, 4);
 					Array.Reverse(payload);
 					SetWindowAcknowlegementSize(BitConverter.ToUInt32(payload, 0));
 					break;
-				case 0x06:
+				case (int)MessageType.MT_SET_PEER_BANDWIDTH:
 					//Set peer bandwidth
 					payload = new byte[4];
 					Buffer.BlockCopy(chunk.Payload, 0, payload, 0, 4);
