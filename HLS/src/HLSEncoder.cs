@@ -41,7 +41,7 @@ namespace HLS {
         public int SegmentCount { get; set; } = 10;
 
         [JsonConverter(typeof(StringEnumConverter))]
-        private CodecProfile profile = (CodecProfile)(-1);
+        private CodecProfile profile = CodecProfile.undefined;
 
         private int bitrate = -1;
 
@@ -84,7 +84,7 @@ namespace HLS {
         }
 
         public void ConfigureEncoder() {
-            if (profile == (CodecProfile)(-1) || bitrate <= 0) return;
+            if (profile == CodecProfile.undefined || bitrate <= 0) return;
             Enabled = false;
             Encoder?.Dispose();
             if (Profile == CodecProfile.MP3) {
@@ -115,7 +115,7 @@ namespace HLS {
         [JsonIgnore]
         public string MasterDetails {
             get {
-                if (Profile == (CodecProfile)(-1)) {
+                if (Profile == CodecProfile.undefined) {
                     return "ERROR";
                 }
 
@@ -142,19 +142,19 @@ namespace HLS {
         public void EncodeBytes(int ByteCount) {
             if (disposed)
                 return;
-            int exitCode = 0;
-            int encoded = 0;
+            int encodedSize = 0;
+            int consumed = 0;
             byte[] encodedBuffer;
             while (ByteCount > 0) {
                 try {
-                    encodedBuffer = Encoder.EncodeFrame(ref exitCode, ref encoded, false);
-                    ByteCount -= encoded;
-                    segmentInputBytes += encoded;
-                    if (exitCode == 0 && encoded == 0) {
+                    encodedBuffer = Encoder.EncodeFrame(ref encodedSize, ref consumed, false);
+                    ByteCount -= consumed;
+                    segmentInputBytes += consumed;
+                    if (encodedSize == 0 && consumed == 0) {
                         break;
                     } else {
-                        Buffer.BlockCopy(encodedBuffer, 0, middleBuffer, middleBufferPosition, exitCode);
-                        middleBufferPosition += exitCode;
+                        Buffer.BlockCopy(encodedBuffer, 0, middleBuffer, middleBufferPosition, encodedSize);
+                        middleBufferPosition += encodedSize;
                     }
                 } catch (Exception e) {
                     Logger?.Error($"[HLSEncoder] - {Name} - Exception occurred during encoding {e}");
@@ -179,7 +179,7 @@ namespace HLS {
             middleBuffer = middleBufferBackup;
             middleBufferBackup = ret.AudioPayload;
 
-            ret.SegmentLength = (double)(ret.PayloadSize * 8) / (double)bitrate;
+            ret.SegmentLength = (double)(ret.PayloadSize * 8) / bitrate;
             segmentInputBytes = 0;
             ret.ID3Tag = new ID3v2Tag();
             TimeSpan timestamp = Runtime + TimeSpan.FromSeconds(ret.SegmentLength);
@@ -227,7 +227,7 @@ namespace HLS {
         }
 
         public string GetSegmentName(HLSSegment segment) {
-            string extension = Profile == CodecProfile.MP3 ? ".mp3" : Profile > (CodecProfile)(-1) ? ".aac" : "";
+            string extension = Profile == CodecProfile.MP3 ? ".mp3" : Profile > CodecProfile.undefined ? ".aac" : "";
             return Name + segment.SegmentIndex.ToString("000000000") + extension;
         }
 

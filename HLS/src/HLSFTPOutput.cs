@@ -27,7 +27,7 @@ namespace HLS
 
         public string Type
         {
-            get { return this.GetType().Name.ToString(); }
+            get { return this.GetType().Name; }
         }
 
         private Queue<(string, DateTime)> queue = new Queue<(string, DateTime)>();
@@ -41,7 +41,7 @@ namespace HLS
             try
             {
                 FtpWebRequest request = CreateFtpRequest(OutputDirectory + "/" + name, WebRequestMethods.Ftp.DeleteFile);
-                using (_ = (FtpWebResponse)request.GetResponse())
+                using (request.GetResponse())
                 {
                     Connected = true;
                 }
@@ -71,7 +71,7 @@ namespace HLS
                     try
                     {
                         FtpWebRequest request = CreateFtpRequest(OutputDirectory + "/" + encoder.GetSegmentName(args.Segment), WebRequestMethods.Ftp.DeleteFile);
-                        using (_ = (FtpWebResponse)request.GetResponse())
+                        using (request.GetResponse())
                         {
                             Connected = true;
                         }
@@ -107,7 +107,7 @@ namespace HLS
                     reqStream.Write(data, 0, data.Length);
                 }
 
-                using (_ = (FtpWebResponse)request.GetResponse())
+                using (request.GetResponse())
                 {
                     Connected = true;
                 }
@@ -137,7 +137,7 @@ namespace HLS
             _credentials = new NetworkCredential(UserName, Password);
             try
             {
-                using (_ = (FtpWebResponse)CreateFtpRequest(OutputDirectory, WebRequestMethods.Ftp.ListDirectory).GetResponse())
+                using (CreateFtpRequest(OutputDirectory, WebRequestMethods.Ftp.ListDirectory).GetResponse())
                 {
                     Connected = true;
                 }

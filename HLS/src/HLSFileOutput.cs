@@ -22,7 +22,7 @@ namespace HLS {
         }
         public string Type {
             get {
-                return this.GetType().Name.ToString();
+                return this.GetType().Name;
             }
         }
         public string Name { get; set; }

@@ -80,8 +80,7 @@ namespace HLS
                     inputBytesPerSegment = (int)(sourceStream.WaveFormat.AverageBytesPerSecond * mediaSegmentDuration.TotalSeconds);
                     readBuffer = new byte[inputBytesPerSegment];
                 }
-                var TmpEnc = encoders.Values.ToList();
-                foreach (var encoder in TmpEnc)
+                foreach (var encoder in encoders.Values.ToList())
                 {
                     encoder.MediaSegmentDuration = mediaSegmentDuration;    
                 }
@@ -98,8 +97,7 @@ namespace HLS
                 mediaSegmentCount = value;
                 
                 Logger?.Info("[HLSPackager] -[" + Name + "] - set media segment count " + mediaSegmentCount);
-                var TmpEnc = encoders.Values.ToList();
-                foreach (var encoder in TmpEnc)
+                foreach (var encoder in encoders.Values.ToList())
                 {
                     encoder.SegmentCount = mediaSegmentCount;
                 }
@@ -202,8 +200,7 @@ namespace HLS
                     positionSecs = (double)(markingBytes - markingBytesRemaining) / sourceStream.WaveFormat.AverageBytesPerSecond;
                 }
 
-                var TmpEnc = encoders.Values.ToList();
-                foreach (var encoder in TmpEnc)
+                foreach (var encoder in encoders.Values.ToList())
                 {
                     if (encoder.Enabled)
                     {
@@ -214,8 +211,7 @@ namespace HLS
                         else
                             encoder.Package(markSegments, -1.0, -1.0, scte35Message);
 
-                        var TmpOut = outputs.Values.ToList();
-                        foreach (var output in TmpOut)
+                        foreach (var output in outputs.Values.ToList())
                         {
                             if (output.Enabled)
                             {
@@ -301,19 +297,18 @@ namespace HLS
             return 1;
         }
 
-        public void DeleteEncoding(int encoderGuid)
+        public void DeleteEncoding(int encoderId)
         {
             lock (_encodeMutex)
             {
-                if (encoders.ContainsKey(encoderGuid))
+                if (encoders.ContainsKey(encoderId))
                 {
-                    var encoder = encoders[encoderGuid];
+                    var encoder = encoders[encoderId];
                     Logger?.Info("[HLSPackager] -[" + Name + "] - removing encoder " + encoder.Name);
-                    encoders.Remove(encoderGuid);
+                    encoders.Remove(encoderId);
                     encoder.Dispose();
 
-                    var TmpOut = outputs.Values.ToList();
-                    foreach (var output in TmpOut)
+                    foreach (var output in outputs.Values.ToList())
                     {
                         output.RemovePlaylist(encoder.Name + ".m3u8");
                     }
@@ -330,8 +325,7 @@ namespace HLS
                 Output.Id = GetNextOutputId();
                 outputs.Add(Output.Id, Output);
 
-                var encodersTmp = encoders.Values.ToList();
-                foreach (var encoder in encodersTmp)
+                foreach (var encoder in encoders.Values.ToList())
                 {
                     encoder.SegmentChanged += Output.SegmentChangedEventHandler;
                 }
@@ -349,8 +343,7 @@ namespace HLS
                 Logger?.Info("[HLSPackager] -[" + Name + "] - removing output " + output.Name);
                 outputs.Remove(OutputId);
 
-                var encodersTmp = encoders.Values.ToList();
-                foreach (var encoder in encodersTmp)
+                foreach (var encoder in encoders.Values.ToList())
                 {
                     encoder.SegmentChanged -= output.SegmentChangedEventHandler;
                 }
@@ -388,8 +381,7 @@ namespace HLS
             Logger?.Info("HLS Packager:" + Name + " - refreshing master playlist");
             string masterPlaylist = "#EXTM3U\r\n#EXT-X-VERSION:3\r\n";
 
-            var TmpEnc = encoders.Values.ToList();
-            foreach (var encoder in TmpEnc)
+            foreach (var encoder in encoders.Values.ToList())
             {
                 if (encoder.Enabled)
                 {
@@ -397,8 +389,7 @@ namespace HLS
                 }
             }
 
-            var TmpOut = outputs.Values.ToList();
-            foreach (var output in TmpOut)
+            foreach (var output in outputs.Values.ToList())
             {
                 if (output.Enabled)
                 {
@@ -442,8 +433,7 @@ namespace HLS
             inputBytesPerSegment = (int)(sourceStream.WaveFormat.AverageBytesPerSecond * mediaSegmentDuration.TotalSeconds);
             readBuffer = new byte[inputBytesPerSegment];
 
-            var TmpEnc = encoders.Values.ToList();
-            foreach (var encoder in TmpEnc)
+            foreach (var encoder in encoders.Values.ToList())
             {
                 encoder.Init(new BufferedWaveProvider(waveProvider.WaveFormat) { DiscardOnBufferOverflow = true, ReadFully = false });
             }
@@ -489,8 +479,7 @@ namespace HLS
 
                 lock (_encodeMutex)
                 {
-                    var TmpEnc = encoders.Values.ToList();
-                    foreach (var encoder in TmpEnc)
+                    foreach (var encoder in encoders.Values.ToList())
                     {
                         if(encoder.SourceProvider == null)
                         {
@@ -514,8 +503,7 @@ namespace HLS
         {
             Logger?.Info("[HLSPackager] -[" + Name + "] -  Disposing");
             Stop();
-            var TmpEnc = encoders.Values.ToList();
-            foreach (var encoder in TmpEnc)
+            foreach (var encoder in encoders.Values.ToList())
             {
                 encoder.Dispose();
             }

@@ -31,7 +31,7 @@ namespace HLS
 
         public string Type
         {
-            get { return this.GetType().Name.ToString(); }
+            get { return this.GetType().Name; }
         }
         public void Dispose()
         {

@@ -19,7 +19,7 @@ namespace HLS
 
         public string Type
         {
-            get { return this.GetType().Name.ToString(); }
+            get { return this.GetType().Name; }
         }
 
         private Queue<(string, DateTime)> queue = new Queue<(string, DateTime)>();
