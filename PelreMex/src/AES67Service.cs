@@ -153,7 +153,7 @@ namespace PelreMex
             if (e.Id != rtpReceives.Length)
                 throw new ArgumentException("New destinations must increment their id by 1");
             
-            e.PropertyChanged += Destination_propertyChanged;
+            e.PropertyChanged += Destination_PropertyChanged;
 
             RTPReceive newReceive = new RTPReceive(new[] { new IPEndPoint(e.DestinationAddress, e.DestinationPort) }) { BufferLengthMs = e.BufferSize, PacketDurationMs = PacketTimeMs };
             newReceive.WaveFormat = new WaveFormat(e.SampleRate, e.BitsPerSample, e.Channels);
@@ -166,7 +166,7 @@ namespace PelreMex
             newReceive.StartReceiving(false);
         }
 
-        private void Destination_propertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void Destination_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             var destination = sender as Destination;
 
@@ -190,7 +190,7 @@ namespace PelreMex
             if (e.Id != (rtpReceives.Length - 1))
                 throw new ArgumentException("Destinations must be removed from the tail");
 
-            e.PropertyChanged -= Destination_propertyChanged;
+            e.PropertyChanged -= Destination_PropertyChanged;
             lock (_bufferLock)
             {
                 var linkedReceive = rtpReceives[e.Id];
@@ -221,7 +221,7 @@ namespace PelreMex
             foreach (var source in sourceRepository.Sources)
                 source.PropertyChanged -= Source_PropertyChanged;
             foreach (var destination in destinationRepository.Destinations)
-                destination.PropertyChanged -= Destination_propertyChanged;
+                destination.PropertyChanged -= Destination_PropertyChanged;
             rtpSends = new RTPSend[0]; // StartAsync adds them all again
             rtpReceives = new RTPReceive[0];
             receiveBuffers = new byte[0][];

@@ -190,14 +190,14 @@ namespace PelreMex
 
             // NSEC Record
 
-            var nactRecord = new NSECRecord
+            var nsecRecord = new NSECRecord
             {
                 Name = $"{_config.SystemName}.local",
                 TTL = TimeSpan.FromMinutes(2),
                 Types = new List<DnsType> { DnsType.A }
             };
 
-            answer.Answers.Add(nactRecord);
+            answer.Answers.Add(nsecRecord);
 
  // MDNS Config Record
             var txtRecord = new TXTRecord
@@ -209,7 +209,7 @@ namespace PelreMex
             answer.Answers.Add(txtRecord);
 
             // PTR Record for MDNS services
-            var txtPTR = new PTRRecord
+            var httpServicePTR = new PTRRecord
             {
                 Name = "_services._dns-sd._udp.local",
                 DomainName = "_http._tcp.local",
@@ -240,7 +240,7 @@ namespace PelreMex
                 TTL = TimeSpan.FromMinutes(75)
             };
 
-            answer.Answers.Add(txtPTR);
+            answer.Answers.Add(httpServicePTR);
             answer.Answers.Add(httpPTR);
             answer.Answers.Add(reversePTR);
             answer.Answers.Add(rtspServicePTR);
