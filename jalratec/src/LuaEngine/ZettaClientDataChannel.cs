@@ -118,7 +118,7 @@ namespace LuaEngine
             }
         }
                 
-        protected System.ServiceModel.NetTcpBinding tcpClient;
+        protected System.ServiceModel.NetTcpBinding tcpBinding;
                
         private Timer reconnectTimer;
         private int _port = 3134;
@@ -130,7 +130,7 @@ namespace LuaEngine
         public List<zettaSite> zettasites = new List<zettaSite>();
 
         [JsonIgnore()]
-        public System.ServiceModel.InstanceContext site_;
+        public System.ServiceModel.InstanceContext callbackContext;
        public System.Threading.Timer healthCheckTimer;
         System.ServiceModel.EndpointAddress remoteAddress;
         [JsonIgnore()]
@@ -169,16 +169,16 @@ namespace LuaEngine
         {
             return "Zetta API :" + _address;
         }
-        public string Address { get { return _address.ToString(); } }
+        public string Address { get { return _address; } }
         public string Name { get; set; }
         public virtual string Type { get { return "zettaClient"; } }
         public bool LoggingEnabled { get; set; }
         public string InitMsg { get; set; }
 
-        public ZettaClientDataChannel(System.ServiceModel.NetTcpBinding tcpClient)
+        public ZettaClientDataChannel(System.ServiceModel.NetTcpBinding tcpBinding)
         {
             this.MaintainConnection = false;
-            this.tcpClient = tcpClient;
+            this.tcpBinding = tcpBinding;
 
         }
         
@@ -218,11 +218,11 @@ namespace LuaEngine
                 reconnectTimer.Dispose();
                 reconnectTimer = null;
             }
-            if (tcpClient == null || StatusClient == null)
+            if (tcpBinding == null || StatusClient == null)
             {
-                tcpClient = tcpClient ?? new System.ServiceModel.NetTcpBinding();
-                uri = new Uri("net.tcp://"+IPAddress.ToString() +":"+ Port.ToString()+"/StatusFeed/TCP");
-                binding = tcpClient; // the binding given to the constructor, else a default one
+                tcpBinding = tcpBinding ?? new System.ServiceModel.NetTcpBinding();
+                uri = new Uri("net.tcp://"+IPAddress +":"+ Port.ToString()+"/StatusFeed/TCP");
+                binding = tcpBinding; // the binding given to the constructor, else a default one
                 binding.ReliableSession.InactivityTimeout = TimeSpan.FromMinutes(1);
                 CallbackHandler callback = new CallbackHandler();
 
@@ -231,31 +231,31 @@ namespace LuaEngine
                     this.ZettaOnChanged(s,e);
                 };
                 
-                site_ = new System.ServiceModel.InstanceContext(callback);
+                callbackContext = new System.ServiceModel.InstanceContext(callback);
 
                 remoteAddress = new System.ServiceModel.EndpointAddress(uri);
 
-                StatusClient = new StatusFeed2Client(site_, binding , remoteAddress);
+                StatusClient = new StatusFeed2Client(callbackContext, binding , remoteAddress);
 
                 ManualClient = new StatusFeedClient(binding, remoteAddress); 
                 
-                site_.Closing += new EventHandler((s, e) =>
+                callbackContext.Closing += new EventHandler((s, e) =>
                 {
                     this.Closing_(s,e);
                 });
-                site_.Faulted += new EventHandler((s, e) =>
+                callbackContext.Faulted += new EventHandler((s, e) =>
                 {
                    this.Faulted_(s,e);
                 });
-                site_.Closed += new EventHandler((s, e) =>
+                callbackContext.Closed += new EventHandler((s, e) =>
                 {
                    this.Closed_(s,e);
                 });
-                site_.Opened += new EventHandler((s, e) =>
+                callbackContext.Opened += new EventHandler((s, e) =>
                 {
                     this.Opened_(s,e);
                 });
-                site_.Opening += new EventHandler((s, e) =>
+                callbackContext.Opening += new EventHandler((s, e) =>
                 {
                     this.Opening(s,e);
                 });
@@ -296,14 +296,14 @@ namespace LuaEngine
 
         private void ZettaOnChanged(object sender, ZettaChangedEventArgs e)
         {
-            var keepAliveMsg = System.Text.Encoding.UTF8.GetBytes(GetChangeType(e.ChangeData.ChangeType));
+            var changeType = System.Text.Encoding.UTF8.GetBytes(GetChangeType(e.ChangeData.ChangeType));
             if (LoggingEnabled)
             {
-                Engine.Logger?.Debug(ToString() + " RX:" + StatusClient.Endpoint.Address.ToString() + " " + JsonConvert.SerializeObject(e).ToString());
+                Engine.Logger?.Debug(ToString() + " RX:" + StatusClient.Endpoint.Address.ToString() + " " + JsonConvert.SerializeObject(e));
             }
             if (LoggingEnabled)
             {
-                Engine.Logger?.Debug(ToString() + " RX:" + StatusClient.Endpoint.Address.ToString() + " " + System.Text.Encoding.UTF8.GetString(keepAliveMsg, 0, keepAliveMsg.Length));
+                Engine.Logger?.Debug(ToString() + " RX:" + StatusClient.Endpoint.Address.ToString() + " " + System.Text.Encoding.UTF8.GetString(changeType, 0, changeType.Length));
             }
             PollStation(e.ChangeData.ChangedID);
             return;
@@ -312,23 +312,23 @@ namespace LuaEngine
         private void ZettaOnChanged(object sender, Station e)
         {
             
-            var objet = JsonConvert.SerializeObject(e);
-            var keepAliveMsg = System.Text.Encoding.UTF8.GetBytes(objet);
+            var json = JsonConvert.SerializeObject(e);
+            var data = System.Text.Encoding.UTF8.GetBytes(json);
             
             if (LoggingEnabled)
             {
-                Engine.Logger?.Debug(ToString() + " RX:" + StatusClient?.Endpoint?.Address.ToString() + " " + System.Text.Encoding.UTF8.GetString (keepAliveMsg, 0, keepAliveMsg.Length));
+                Engine.Logger?.Debug(ToString() + " RX:" + StatusClient?.Endpoint?.Address.ToString() + " " + System.Text.Encoding.UTF8.GetString (data, 0, data.Length));
             }
             
             DataReceived?.Invoke(this, new DataReceivedEventArgs
             {
-                Data = keepAliveMsg,
-                Length = keepAliveMsg.Length,
+                Data = data,
+                Length = data.Length,
                 IP = StatusClient?.Endpoint?.Address.ToString(),
                 Port = Port,
                 Object = e.Metadata
             });
-            lastUpdate = objet;
+            lastUpdate = json;
         }
 
         private void Closing_(object sender, EventArgs e)
@@ -376,10 +376,10 @@ namespace LuaEngine
             {
                 myzettasites = sites;
 
-                int[] stationColln = new int[myzettasites.Count - 1 + 1];
+                int[] stationColln = new int[myzettasites.Count];
 
 
-                for (int n = 0; n <= myzettasites.Count - 1; n++)
+                for (int n = 0; n < myzettasites.Count; n++)
                 {
                     stationColln[n] = myzettasites[n].id;
                 }
@@ -436,16 +436,16 @@ namespace LuaEngine
                     }
                 
 
-                int[] stationColln = new int[myzettasites.Count - 1 + 1];
+                int[] stationColln = new int[myzettasites.Count];
 
                 zettasites.Clear();
 
-               for (int s = 0; s <= stations.Length - 1; s++)
+               for (int s = 0; s < stations.Length; s++)
                {
                    zettasites.Add(new zettaSite(stations[s].Name, stations[s].ID));
                }
 
-               for (int n = 0; n <= myzettasites.Count - 1; n++)
+               for (int n = 0; n < myzettasites.Count; n++)
                 {
                     stationColln[n] = myzettasites[n].id;
                 }
@@ -489,7 +489,7 @@ namespace LuaEngine
                         isRetryScheduled = true;
                         ManualClient?.Abort();
                         StatusClient?.Abort();
-                        tcpClient = null;
+                        tcpBinding = null;
                         DelayedConnect();
                     }
                 }
@@ -542,13 +542,13 @@ namespace LuaEngine
 
             State = ConnectionStatus.Offline;
             Error = "Disconnected";
-            tcpClient = null;
+            tcpBinding = null;
             ConnectionStatusChanged?.Invoke(this, new ConnectionStatusChangedEventArgs(ConnectionStatus.Offline));
             if (IsConnected)
             {
                 StatusClient?.Close();
                 ManualClient?.Close();
-                tcpClient = null;
+                tcpBinding = null;
                 
                 IsConnected = false;
                 ConnectionEnded?.Invoke(this, EventArgs.Empty);
