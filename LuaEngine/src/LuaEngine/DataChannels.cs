@@ -146,19 +146,19 @@ namespace LuaEngine
             }
 
             byte[] result = null;
-            long split = 0;
+            long length = 0;
             try
             {
                 this.retryExecutor.Retry(() =>
                 {
                     FileStream f = new FileStream(e.FullPath, FileMode.Open, FileAccess.Read);
                     BinaryReader br = new BinaryReader(f);
-                    split = new FileInfo(e.FullPath).Length;
-                    result = br.ReadBytes((int)split);
+                    length = new FileInfo(e.FullPath).Length;
+                    result = br.ReadBytes((int)length);
                     f.Dispose();
                     br.Dispose();
                 });
-                this.DataReceived?.Invoke(this, new DataReceivedEventArgs() { Data = result, Length = (int)split, IP = "127.0.0.1", Port = 0, Object = e });
+                this.DataReceived?.Invoke(this, new DataReceivedEventArgs() { Data = result, Length = (int)length, IP = "127.0.0.1", Port = 0, Object = e });
             }
             catch (Exception ex)
             {

@@ -190,12 +190,9 @@ namespace LuaEngine
 			}
 			if (rx.GetType() == typeof(AxiaRxDataChannel))
 			{
-				if (rx.GetType() == typeof(AxiaRxDataChannel))
+				if (dataChannelReceives.Values.Any(arx => arx.GetType() == typeof(AxiaRxDataChannel)))
 				{
-					if (dataChannelReceives.Values.Any(arx => arx.GetType() == typeof(AxiaRxDataChannel)))
-					{
-						throw new ArgumentException("Lua Engine currently only supports 1 Axia device");
-					}
+					throw new ArgumentException("Lua Engine currently only supports 1 Axia device");
 				}
 			}
 
@@ -261,9 +258,9 @@ namespace LuaEngine
 			packagers[packager.Id] = packager;
 		}
 
-		public void AddEncoder(IAudioDevice packager)
+		public void AddEncoder(IAudioDevice encoder)
 		{
-			encoders[packager.Id] = packager;
+			encoders[encoder.Id] = encoder;
 		}
 
 		public void External_DataReceived(object sender, DataReceivedEventArgs e)
@@ -813,10 +810,10 @@ namespace LuaEngine
 
 		public int GetProcessorLatency(string id)
 		{
-			var arx = encoders.Values.FirstOrDefault(arx => arx.Name == id);
-			if (arx != null)
+			var encoder = encoders.Values.FirstOrDefault(device => device.Name == id);
+			if (encoder != null)
 			{
-				return arx.GetProcessorLatency();
+				return encoder.GetProcessorLatency();
 			}
 			else
 			{
@@ -828,8 +825,7 @@ namespace LuaEngine
 		{
 			var samples = GetProcessorLatency(id);
 			var sampleRate = 48000;
-			var msLatency = (samples * 1000L) / (long)sampleRate;
-			return msLatency;
+			return (samples * 1000L) / sampleRate;
 		}
 
 		public object LoadOrCreatePersistantVariable(string name, object value = null)
