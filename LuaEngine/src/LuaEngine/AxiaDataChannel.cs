@@ -67,13 +67,13 @@ namespace LuaEngine
 
         public void Send(string message)
         {
-            var buffer = UTF8Encoding.ASCII.GetBytes(message += "\r\n");
+            var buffer = Encoding.ASCII.GetBytes(message += "\r\n");
             this.Send(buffer, 0, buffer.Length);
         }
 
         protected override object ParseData(byte[] buffer, int offset, int length)
         {
-            var str = UTF8Encoding.ASCII.GetString(buffer, offset, length);
+            var str = Encoding.ASCII.GetString(buffer, offset, length);
 
             List<ResponseObject> list = new List<ResponseObject>();
             foreach (string line in str.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
